@@ -188,6 +188,8 @@ namespace PenBatterySettings
                 cmnUtils.CreateUserFolderPath();
             }
 
+            CheckDebugLoggingEnabled();
+
             // The resource load runs on a background task, so a slow start can still read false
             // here and exit with 101.
             if (!ResourceHelper.Instance.IsResourceHelperInitSuccess())

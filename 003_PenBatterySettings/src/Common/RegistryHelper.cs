@@ -22,6 +22,13 @@ namespace PenBatterySettings.Common
             CurrentConfig = 4
         }
 
+        public enum RootRegOption { LocalMachine = RegKeyHive.LocalMachine, CurrentUser = RegKeyHive.CurrentUser }
+
+        /// <summary>
+        /// Selects the notification registry path; the values are the ActivePenDeviceTypes pen types.
+        /// </summary>
+        public enum PenType { ASIC_AAAA_Pen = Model.ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA, Super_Cap_Pen = Model.ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA }
+
         /// <summary>
         /// True only when the subkey opens for reading. An unknown hive code gives a null hive,
         /// whose OpenSubKey throws into the catch and returns false.
@@ -169,5 +176,13 @@ namespace PenBatterySettings.Common
                     return null;
             }
         }
+    }
+
+    /// <summary>
+    /// Hive codes passed as int KeyStore, from RegistryHelper.RegKeyHive.
+    /// </summary>
+    public static class HKeyNames
+    {
+        public const int HKEY_LOCAL_MACHINE = (int)RegistryHelper.RegKeyHive.LocalMachine;
     }
 }

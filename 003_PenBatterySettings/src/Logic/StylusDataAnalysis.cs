@@ -212,11 +212,11 @@ namespace PenBatterySettings.Logic
         /// </summary>
         public int GetPenDeviceTypeFromId(uint CurrentPenDeviceId)
         {
-            int retVal = (int)StylusEventData.PenDeviceTypes.PenTypeNone;
+            int retVal = (int)ActivePenDeviceTypes.DEVICE_TYPE_INVALID;
 
             if (StylusEventData.Instance.penLogsAllLevel == null)
             {
-                return (int)StylusEventData.PenDeviceTypes.PenTypeNone;
+                return (int)ActivePenDeviceTypes.DEVICE_TYPE_INVALID;
             }
 
 
