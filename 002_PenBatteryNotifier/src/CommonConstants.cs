@@ -8,7 +8,7 @@ namespace PenBatteryNotifier
         public const string Level4String = "Level4";
         public const string Level5String = "Level5";
 
-        public const string RegSubKeyRootPath = @"SOFTWARE\Fabrikam\LowBatteryNotifier";
+        public const string RegSubKeyRootPath = @"SOFTWARE\Evritra\LowBatteryNotifier";
         public const string RegSubKeyMCUAAAA = @"MCU-AAAA";
         public const string RegSubKeySuperCap = @"SuperCap";
 

@@ -64,6 +64,12 @@ namespace PenBatteryNotifier
         /// against.
         /// </summary>
         public enum readSwitch { LocalLogSwitch, MetricsLogSwitch}
+        public enum LogAccessType { LOCAL = readSwitch.LocalLogSwitch, METRICS = readSwitch.MetricsLogSwitch }
+        /// <summary>
+        /// The pen types of ActivePenDeviceTypes; the literals 1 and 3 used for MCU and SCAP rely on them.
+        /// </summary>
+        public enum DeviceType { MCU_AAAA = ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA, MCU_HID = ActivePenDeviceTypes.DEVICE_TYPE_ASIC_AAAA, SCAP = ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA }
+        public enum BatteryLevels { LEVEL0, LEVEL1, LEVEL2, LEVEL3, LEVEL4, LEVEL5 }
         /// <summary>
         /// These are the shared folders under CommonApplicationData, as opposed to the per-user
         /// AppData folder used for the XML files.
@@ -309,7 +315,7 @@ namespace PenBatteryNotifier
         public int GetUserNotifyInterval()
         {
             // The literals 1 and 3 are passed as PenType values and must match the integer values
-            // of PenType_MCU and PenType_SCAP. Any other value leaves the field at its previous
+            // of DeviceType.MCU_AAAA and DeviceType.SCAP. Any other value leaves the field at its previous
             // value.
             ParseUserNotifyInterval(1);
             return UserNotifyIntervalMinutes;
@@ -375,10 +381,10 @@ namespace PenBatteryNotifier
         {
             switch(PenType)
             {
-                case ((int)PenInformation.PenType.PenType_MCU):
+                case ((int)DeviceType.MCU_AAAA):
                     ReadAndParseUserNotifyInterval();
                     break;
-                case ((int)PenInformation.PenType.PenType_SCAP):
+                case ((int)DeviceType.SCAP):
                     ReadAndParseSCapPenUserNotifyInterval();
                     break;
             }            
@@ -1504,9 +1510,9 @@ namespace PenBatteryNotifier
         {
             switch(PenType)
             {
-                case ((int)PenInformation.PenType.PenType_SCAP):
+                case ((int)DeviceType.SCAP):
                     return "SOFTWARE\\Evritra\\LowBatteryNotifier\\SuperCap";
-                case ((int)PenInformation.PenType.PenType_MCU):
+                case ((int)DeviceType.MCU_AAAA):
                     return "SOFTWARE\\Evritra\\LowBatteryNotifier\\MCU-AAAA";                    
             }
             return string.Empty;

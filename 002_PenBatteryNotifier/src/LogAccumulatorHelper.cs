@@ -5,9 +5,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Xml.Serialization;
 using System.Data.SqlTypes;
-using OpenXmlSheetReader;
-using DocumentFormat.OpenXml;
-using DocumentFormat.OpenXml.Packaging;
 
 namespace PenBatteryNotifier
 {

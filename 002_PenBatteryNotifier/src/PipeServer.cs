@@ -50,7 +50,7 @@ namespace PenBatteryNotifier
 
                 PsPipeSecurity = CreateSystemIOPipeSecurity();
 
-                NamedPipeServerStream serverStream = new NamedPipeServerStream(PipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,System.IO.Pipes.PipeTransmissionMode.Byte,System.IO.Pipes.PipeOptions.Asynchronous,buffersize,buffersize,PsPipeSecurity,HandleInheritability.None);
+                NamedPipeServerStream serverStream = NamedPipeServerStreamAcl.Create(PipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,System.IO.Pipes.PipeTransmissionMode.Byte,System.IO.Pipes.PipeOptions.Asynchronous,buffersize,buffersize,PsPipeSecurity,HandleInheritability.None);
                 serverStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), serverStream);
             }
             catch (Exception exception)
@@ -81,7 +81,7 @@ namespace PenBatteryNotifier
 
                 PsPipeSecurity = CreateSystemIOPipeSecurity();
                 // Recursively wait for the connection again and again....
-                pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, buffersize, buffersize, PsPipeSecurity, HandleInheritability.None);
+                pipeServer = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, buffersize, buffersize, PsPipeSecurity, HandleInheritability.None);
                 pipeServer.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipeServer);
             }
             catch (Exception exception)

@@ -4,6 +4,18 @@ using Microsoft.Win32;
 
 namespace PenBatteryNotifier
 {
+    /// <summary>
+    /// Hive codes of PenBatterySettings' RegistryHelper.RegKeyHive.
+    /// </summary>
+    public enum RegiestryHives
+    {
+        HKEY_CLASSES_ROOT = PenBatterySettings.Common.RegistryHelper.RegKeyHive.ClassesRoot,
+        HKEY_LOCAL_MACHINE = PenBatterySettings.Common.RegistryHelper.RegKeyHive.LocalMachine,
+        HKEY_USERS = PenBatterySettings.Common.RegistryHelper.RegKeyHive.Users,
+        HKEY_CURRENT_USER = PenBatterySettings.Common.RegistryHelper.RegKeyHive.CurrentUser,
+        HKEY_CURRENT_CONFIG = PenBatterySettings.Common.RegistryHelper.RegKeyHive.CurrentConfig
+    }
+
     public class RegistryHelper
     {
         public bool IsRegSubKeyValid(int KeyStore, string SubKeyPath)
