@@ -896,10 +896,8 @@ namespace PenBatteryNotifier
                     }
                     XmlSerializer serializer = new XmlSerializer(typeof(PenBatteryLevelsCollection));
                     TextWriter textWriter = null;
-                    // OpenOrCreate does not truncate. If the new XML is shorter than the old file,
-                    // the leftover tail stays after the root element, and the next Deserialize can
-                    // fail and return null.
-                    using (textWriter = new StreamWriter(new FileStream(m_strPenBattLvlFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)))
+                    // Create truncates, so no tail of a longer earlier document is left behind.
+                    using (textWriter = new StreamWriter(new FileStream(m_strPenBattLvlFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite)))
                     {
                         serializer.Serialize(textWriter, penRecordsXml);
                     }
@@ -924,10 +922,8 @@ namespace PenBatteryNotifier
                     }
                     XmlSerializer serializer = new XmlSerializer(typeof(AppResponse));
                     TextWriter textWriter = null;
-                    // Same non-truncating open as the pen records file. A shorter response leaves
-                    // old bytes behind, which can make the file unreadable and make every reader
-                    // behave as if no file exists.
-                    using (textWriter = new StreamWriter(new FileStream(m_strResponseFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)))
+                    // Written afresh, as the pen records file is.
+                    using (textWriter = new StreamWriter(new FileStream(m_strResponseFileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite)))
                     {
                         serializer.Serialize(textWriter, responseXml);
                     }
@@ -1330,10 +1326,9 @@ namespace PenBatteryNotifier
             try
             {
                 readXml = ReadLastAppResponse();
-                // The file content is changed only in memory here and WriteAppResponse is never
-                // called, so the change to the displayed flag does not persist to disk.
                 responseXml = readXml;
                 FindAndSetLevelMessageDisplayed(responseXml, CurrentPenDeviceId, level, setVal);
+                WriteAppResponse(responseXml);
 
             }
             catch (Exception ex)

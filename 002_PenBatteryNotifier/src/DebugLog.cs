@@ -23,7 +23,7 @@ namespace PenBatteryNotifier
 
         private static bool IsCaltetixMachine = false;
 
-        const string debugLogSubKeyPathEvritra = "SOFTWARE\\Fabrikam\\LowBatteryNotifier";
+        const string debugLogSubKeyPathEvritra = "SOFTWARE\\Evritra\\LowBatteryNotifier";
         const string debugLogSubKeyPathCALTETIX = "SOFTWARE\\CALTETIX\\LowBatteryNotifier";
 
         const string debugLogWritetoFileValueName = "DebugLog";

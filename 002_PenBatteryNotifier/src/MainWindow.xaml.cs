@@ -137,6 +137,8 @@ namespace PenBatteryNotifier
                     }
                     else if (cmdLineArgs.Length > 1)
                     {
+                        // The running copy acts on these arguments when they arrive through its pipe.
+                        SendCmdLine(string.Join(" ", cmdLineArgs.Skip(1)));
                         DebugLog.Instance.OutputDbgString("Evritra Active Pen Low Battery Notifier:  Already running");
                         Application.Current.Shutdown();
                     }
@@ -196,6 +198,9 @@ namespace PenBatteryNotifier
                 }
 
                 ResourceHelper.Instance.IsCaltetixMachine = this.isCaltetixMachine;
+
+                // Command lines from a second copy arrive here.
+                PipeServer.Instance.Listen(CommonConstants.pipename, PipesMessageHandler);
 
                 if (IsMetricsLoggingEnabled())
                 {
