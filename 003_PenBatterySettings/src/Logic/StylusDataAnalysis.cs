@@ -208,7 +208,7 @@ namespace PenBatterySettings.Logic
         }
 
         /// <summary>
-        /// Returns PenTypeNone as an int when there is no table or no entry for the pen.
+        /// Returns DEVICE_TYPE_INVALID as an int when there is no table or no entry for the pen.
         /// </summary>
         public int GetPenDeviceTypeFromId(uint CurrentPenDeviceId)
         {
