@@ -85,6 +85,7 @@ namespace Tests
             Assert.False(delivered.ContainsKey("list2"));
             Assert.Equal("c", delivered["list3"]);
             Assert.Equal(app, delivered["eVar3"]);
+            Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d[+-]\d\d:\d\d$", delivered["eVar4"]);
             Assert.Equal("2.0.1", delivered["eVar5"]);
             Assert.Equal("1.1.011.000", delivered["eVar7"]);
             Assert.Equal("20XX0001", delivered["eVar8"]);

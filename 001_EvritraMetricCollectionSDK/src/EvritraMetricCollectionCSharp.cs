@@ -431,7 +431,8 @@ namespace Evritra.MetricCollectionSDK
 			System.TimeZone tz = System.TimeZone.CurrentTimeZone;
 			// Taken once at construction, so a time zone or daylight saving change later does not
 			// show in eVar4.
-			retVal = tz.GetUtcOffset(System.DateTime.Now).ToString();
+			System.TimeSpan offset = tz.GetUtcOffset(System.DateTime.Now);
+			retVal = (offset < System.TimeSpan.Zero ? "-" : "+") + offset.ToString("hh\\:mm");
 			return retVal;
 		}
 
@@ -457,9 +458,7 @@ namespace Evritra.MetricCollectionSDK
 			eventData[Constants.eVar14] = this.Locale;
 			eventData[Constants.eVar15] = _applicationSession.GetSessionId();
 			eventData[Constants.pageName] = AppName;
-			// HH together with tt gives a 24-hour clock that also carries an AM/PM marker, such as
-			// "13:05:00 PM".
-			eventData[Constants.timestamp] = System.DateTime.UtcNow.ToString("MM/dd/yyyy HH:mm:ss tt");
+			eventData[Constants.timestamp] = System.DateTime.UtcNow.ToString("MM/dd/yyyy hh:mm:ss tt");
 			eventData[Constants.reportSuiteID] = ReportSuite;
 			// Posts to the report suite path with "/6" after it, for example "/b/ss/suite/6" for
 			// ReportSuite "suite".
@@ -481,8 +480,7 @@ namespace Evritra.MetricCollectionSDK
 			DateTime d = DateTime.Now;
 			string tm = d.ToString("HH:mm:ss");
 			string dt = d.ToString("yyyy-MM-dd");
-			// The offset is TimeSpan text with no sign for positive zones, for example
-			// "2024-01-05T14:30:00" plus "-05:00:00".
+			// The offset carries its sign, for example "2024-01-05T14:30:00" plus "-05:00".
 			return dt + "T" + tm + this._currentTimeZoneOffset;
 		}
 		

@@ -121,6 +121,8 @@ namespace PenBatteryNotifier
                         break;
                     }
                 }
+                queryCollection.Dispose();
+                query.Dispose();
 
                 // splitting domain\\username to username
                 int x = userName.LastIndexOf('\\') + 1;
@@ -490,6 +492,7 @@ namespace PenBatteryNotifier
                 if (!string.IsNullOrEmpty(lastBatteryLogTime))
                 {
                     LastBatteryStatusLogTimeTicks = Convert.ToInt64(lastBatteryLogTime);
+                    LastBatteryStatusLogTime = new DateTime(LastBatteryStatusLogTimeTicks);
                 }
                 else
                 {
@@ -517,6 +520,7 @@ namespace PenBatteryNotifier
                 if (!string.IsNullOrEmpty(lastuserNotifyTime))
                 {
                     LastUserNotifyTimeTicks = Convert.ToInt64(lastuserNotifyTime);
+                    LastUserNotifyTime = new DateTime(LastUserNotifyTimeTicks);
                 }
                 else
                 {
@@ -939,15 +943,16 @@ namespace PenBatteryNotifier
         {
             try
             {
+                AppResponse readXml = ReadLastAppResponse();
                 AppResponse responseXml = new AppResponse();
                 string LastUserNotifyTime = DateTime.Now.Ticks.ToString();
 
-                // UseReadXml is false here, so the response holds only this pen and level. Notify
-                // records for other pens and for other levels are lost when the file is rewritten.
-                SetLastUserNotifyTimeRecord(responseXml, null, false, CurrentPenDeviceId, LastUserNotifyTime, level);
+                // The records read back are kept, so other pens and levels survive the rewrite.
+                SetLastUserNotifyTimeRecord(responseXml, readXml, readXml != null, CurrentPenDeviceId, LastUserNotifyTime, level);
 
-                // LocalBatteryLastLoggedTime is never set on this path, so it is written empty.
-                // The next local log check then falls back to 1441 minutes ago.
+                // The local log time is carried over from the file; with no file it is written
+                // empty, and the next local log check then falls back to 1441 minutes ago.
+                responseXml.LocalBatteryLastLoggedTime = readXml != null ? readXml.LocalBatteryLastLoggedTime : "";
                 responseXml.DailyBatteryStatusLastLoggedTime = DateTime.Now.Ticks.ToString();
 
                 WriteAppResponse(responseXml);
@@ -1039,10 +1044,9 @@ namespace PenBatteryNotifier
                 AppResponse responseXml = new AppResponse();
 
                 string LastUserNotifyTime = DateTime.Now.Ticks.ToString();
-                // Like the combined writer, this rebuilds LowBatteryNotifyTime from scratch with
-                // only this pen and level. Only the two log timestamps are carried over from the
-                // file.
-                SetLastUserNotifyTimeRecord(responseXml, null, false, CurrentPenDeviceId, LastUserNotifyTime, level);
+                // Like the combined writer, this keeps the notify records read back and sets
+                // this pen and level. The two log timestamps are carried over from the file.
+                SetLastUserNotifyTimeRecord(responseXml, readXml, readXml != null, CurrentPenDeviceId, LastUserNotifyTime, level);
                 
                 if(readXml != null)
                 {
@@ -1532,7 +1536,7 @@ namespace PenBatteryNotifier
         {
             try
             {
-                string strbasepath = cStrAppDataFolderPath;
+                string strbasepath = IsCaltetixMachine ? cStrAppDataFolderPathCALTETIX : cStrAppDataFolderPath;
 
                 string usrname = GetUserName();
                 if (!string.IsNullOrEmpty(usrname))
@@ -1542,7 +1546,7 @@ namespace PenBatteryNotifier
                     {
                         string folderPath = string.Empty;
                         // The path is
-                        // %SystemDrive%\\Users\\<user>\\AppData\\Local\\Evritra\\<PenAppDataFolder>.
+                        // %SystemDrive%\\Users\\<user>\\AppData\\Local\\Evritra (or CALTETIX)\\<PenAppDataFolder>.
                         // It is built by hand, so a profile stored elsewhere is not found.
                         folderPath = GetbaseFolder() + usrname + strbasepath + m_strLEPackageName;
                         UserFolderPath = folderPath;
@@ -1568,7 +1572,7 @@ namespace PenBatteryNotifier
         {
             try
             {
-                string basepath = cStrAppDataFolderPath;
+                string basepath = IsCaltetixMachine ? cStrAppDataFolderPathCALTETIX : cStrAppDataFolderPath;
 
                 string usrname = GetUserName();
                 if (!string.IsNullOrEmpty(usrname))
@@ -1621,6 +1625,7 @@ namespace PenBatteryNotifier
                 if (regkey != null)
                 {
                     value = regkey.GetValue(key);
+                    regkey.Close();
                     // A missing value and a missing key are both logged and return null, so
                     // callers cannot tell the two cases apart.
                     if (value == null)

@@ -108,13 +108,13 @@ namespace PenBatteryNotifier
             try
             {
                 CreateFolder();
-                path = m_Logfile;
+                path = IsCaltetixMachine ? m_LogfileCALTETIX : m_Logfile;
 
                 if (!System.IO.File.Exists(path))
                 {
                     //create a file
-                    m_streamWriter = System.IO.File.CreateText(path);
-                    m_streamWriter.Close();
+                    System.IO.StreamWriter newFile = System.IO.File.CreateText(path);
+                    newFile.Close();
                 }
 
                 lock (_object)
@@ -133,7 +133,7 @@ namespace PenBatteryNotifier
         private void CreateFolder()
         {
             string path = string.Empty;
-            path = m_LogfileDir;
+            path = IsCaltetixMachine ? m_LogfileDirCALTETIX : m_LogfileDir;
             if (!System.IO.Directory.Exists(path))
             {
                 System.IO.Directory.CreateDirectory(path);
@@ -162,7 +162,7 @@ namespace PenBatteryNotifier
                 return false;
             }
 
-            debugLogSubKeyPath = debugLogSubKeyPathEvritra;
+            debugLogSubKeyPath = IsCaltetixMachine ? debugLogSubKeyPathCALTETIX : debugLogSubKeyPathEvritra;
 
             try
             {
@@ -201,7 +201,7 @@ namespace PenBatteryNotifier
                 return false;
             }
 
-            debugLogSubKeyPath = debugLogSubKeyPathEvritra;
+            debugLogSubKeyPath = IsCaltetixMachine ? debugLogSubKeyPathCALTETIX : debugLogSubKeyPathEvritra;
 
             try
             {

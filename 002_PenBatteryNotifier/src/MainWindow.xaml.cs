@@ -235,6 +235,7 @@ namespace PenBatteryNotifier
                 {
                     ShowOldWintabUserMsg();
                     Application.Current.Shutdown();
+                    return;
                 }
 
                 WindowInteropHelper wih = new WindowInteropHelper(this);
@@ -754,12 +755,13 @@ namespace PenBatteryNotifier
                 // The balloon opens the battery replace help only for pens other than SuperCap.
                 if (PenType != (int)CommonUtils.DeviceType.SCAP)
                 {
+                    notifyIcon.BalloonTipClicked -= notifyIcon_BalloonTipClicked;
                     notifyIcon.BalloonTipClicked += new System.EventHandler(notifyIcon_BalloonTipClicked);
                 }
                 notifyIcon.Visible = true;
                 notifyIcon.ShowBalloonTip(balloonDisplayTime);               
-                // After 10 seconds the icon is disposed and recreated on the next balloon. This
-                // keeps click handlers from adding up on one icon.
+                // After 10 seconds the icon is disposed and recreated on the next balloon. The
+                // handler is removed before it is added, so a click opens one help window.
                 UpdateTrayBalloonHideTimer(10*1000);
                 DebugLog.Instance.OutputDbgString("Battery Level Tray notification message displayed");
 
@@ -1162,6 +1164,8 @@ namespace PenBatteryNotifier
             catch (Exception ex)
             {
                 DebugLog.Instance.OutputDbgString("DecideAndLogBatteryStatus exception" + ex.Message + " " + ex.StackTrace);
+                // The Elapsed handler stopped the timer, so retry in 5 minutes.
+                UpdateMetricsLogTimer(5 * 60 * 1000);
             }
         }
 
@@ -1228,6 +1232,7 @@ namespace PenBatteryNotifier
             catch (Exception ex)
             {
                 DebugLog.Instance.OutputDbgString("DecideAndLogBatteryStatus exception" + ex.Message + " " + ex.StackTrace);
+                UpdateLocalBatteryLogTimer(5 * 60 * 1000);
             }
         }
 

@@ -22,9 +22,10 @@ namespace PenBatteryNotifier
 
         public void Send(string SendStr , string PipeName , int TimeOut = 1000)
         {
+            NamedPipeClientStream pipeStream = null;
             try
             {
-                NamedPipeClientStream pipeStream = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut,PipeOptions.Asynchronous);
+                pipeStream = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut,PipeOptions.Asynchronous);
                 // Connect to the pipe or wait until the pipe is available.
                 pipeStream.Connect(TimeOut);
                 
@@ -34,10 +35,12 @@ namespace PenBatteryNotifier
             catch (TimeoutException exception)
             {
                 ErrorLog.WriteError("Timeout exception in connecting pipe server : " + exception.Message);
+                pipeStream?.Dispose();
             }
             catch (Exception exception)
             {
                 ErrorLog.WriteError("Exception in connecting pipe server = " + exception.Message + " " + exception.StackTrace);
+                pipeStream?.Dispose();
             }
         }
 
@@ -54,6 +57,7 @@ namespace PenBatteryNotifier
             catch (Exception exception)
             {
                 ErrorLog.WriteError("Exception in async send : " + exception.Message + " " + exception.StackTrace);
+                ((NamedPipeClientStream)iar.AsyncState).Dispose();
             }
         }
     }//end pipeclient

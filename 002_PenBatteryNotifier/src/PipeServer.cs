@@ -87,6 +87,9 @@ namespace PenBatteryNotifier
             catch (Exception exception)
             {
                 ErrorLog.WriteError("Exception in PipeServer wait : " + exception.Message + " " + exception.StackTrace);
+                // Close the failed pipe and wait for the next client.
+                ((NamedPipeServerStream)iar.AsyncState).Close();
+                Listen(_pipeName, f);
             }
         }
 
@@ -105,9 +108,6 @@ namespace PenBatteryNotifier
             // Allow the account running this process full access to the pipe.
             PsPipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User,
                                                             PipeAccessRights.FullControl, AccessControlType.Allow));
-
-            // Allow everyone to write into pipe
-            PsPipeSecurity.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
 
             return PsPipeSecurity;
         }

@@ -30,6 +30,7 @@ namespace PenBatteryNotifier
                 {
                     isValid = false;
                 }
+                SubKey?.Close();
             }
             catch (Exception)
             {
@@ -52,6 +53,7 @@ namespace PenBatteryNotifier
                 }
 
                 retValue = objSubkey.GetValue(RegistryKey);
+                objSubkey.Close();
                 if (retValue == null)
                 {
                     return null;
@@ -83,6 +85,7 @@ namespace PenBatteryNotifier
                 }
 
                 ObjSubkey.SetValue(RegistryKey, Value);
+                ObjSubkey.Close();
                 retValue = true;
             }
             catch (Exception exception)
@@ -105,6 +108,7 @@ namespace PenBatteryNotifier
                 RegistryKey SubKey = Key.OpenSubKey(SubKeyPath);
 
                 subKeyNames = SubKey.GetSubKeyNames();
+                SubKey.Close();
 
                 if (subKeyNames.Length == 0)
                 {

@@ -71,7 +71,7 @@ namespace PenBatterySettings
         /// </summary>
         private int appexitcode = 0;
         /// <summary>
-        /// Tested before CloseOnSuccess is queued, but no code shown ever sets it to true.
+        /// Tested before CloseOnSuccess is queued; CloseOnSuccess sets it, so only one shutdown is queued.
         /// </summary>
         private Boolean isappcloserequestalreadyqueued = false;
 
@@ -245,8 +245,8 @@ namespace PenBatterySettings
             double screenx = this.Width;
             double screeny = this.Height;
             //set the position of the form so it opens in the center of the desktop
-            Left = (screenWidth / 2) - (screenx / 2);
-            Top = (screenHeight / 2) - (screeny / 2);
+            Left = workingArea.Left + (screenWidth / 2) - (screenx / 2);
+            Top = workingArea.Top + (screenHeight / 2) - (screeny / 2);
         }
 
         /// <summary>
@@ -1098,6 +1098,7 @@ namespace PenBatterySettings
         /// </summary>
         public async Task CloseOnSuccess()
         {
+            isappcloserequestalreadyqueued = true;
             await Task.Delay(3000);
             Application.Current.Shutdown(appexitcode);
         }

@@ -12,12 +12,12 @@ namespace Evritra.MetricCollectionSDK.Services
 		/// Reads the int from the SDK's own key, HKEY_LOCAL_MACHINE first and then
 		/// HKEY_CURRENT_USER.
 		/// </summary>
-		internal static int ReadIntValueFromRegistry(string name)
+		internal static int? ReadIntValueFromRegistry(string name)
 		{
 			return ReadIntValueFromRegistry(name, null, true, false);
 		}
 
-		internal static int ReadIntValueFromRegistry(string name, string subkey, bool TryHKLM, bool SubKeyIsAbsolutePath)
+		internal static int? ReadIntValueFromRegistry(string name, string subkey, bool TryHKLM, bool SubKeyIsAbsolutePath)
 		{
 			// Registry values other than a DWORD fail the int? cast and count as not found.
 			int? result = null;
@@ -73,9 +73,8 @@ namespace Evritra.MetricCollectionSDK.Services
 					regKey2.Close();
 				}
 			}
-			// Throws InvalidOperationException when neither hive holds an int value, because
-			// result is still null here.
-			return result.Value;
+			// null when neither hive holds an int value
+			return result;
 		}
 
 		internal static bool SetIntValueInRegistry(string name, int value)
@@ -253,21 +252,15 @@ namespace Evritra.MetricCollectionSDK.Services
 			RegistryKey regKey2 = null;
 			try
 			{
-				if (null == retVal)
-				{
-					// The list exists after this point, so the method returns an array of nulls or
-					// an empty array even when HKEY_CURRENT_USER has no key; null comes back only
-					// if allocation fails.
-					retVal = new System.Collections.Generic.List<String>();
-				}
-				else
+				regKey2 = Registry.CurrentUser.OpenSubKey(skey);
+				if (null != retVal && null != regKey2)
 				{
 					// Drops the all-null results read from HKEY_LOCAL_MACHINE so that the
-					// HKEY_CURRENT_USER read starts fresh and stays aligned with names.
+					// HKEY_CURRENT_USER read starts fresh and stays aligned with names. With no
+					// HKEY_CURRENT_USER key they stay, one null per name.
 					retVal.Clear();
 				}
 
-				regKey2 = Registry.CurrentUser.OpenSubKey(skey);
 				if (null != regKey2)
 				{
 					if (null == retVal)

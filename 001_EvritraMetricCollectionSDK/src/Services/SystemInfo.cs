@@ -238,9 +238,7 @@ namespace Evritra.MetricCollectionSDK.Services
                 // offset 16.
                 if (null == serialNumber)
                 {
-                    // Arguments are passed as (enclosure, brand) while the parameters are named
-                    // (brand, enclosure).
-                    if (IsIdeaPad(_enclosureType, _brandType))
+                    if (IsIdeaPad(_brandType, _enclosureType))
                     {
                         serialNumber = serialNumberFromBiosInfo;
                     }
@@ -341,6 +339,7 @@ namespace Evritra.MetricCollectionSDK.Services
                 {
                     MOC.Dispose();
                 }
+                searcher.Dispose();
             }
             return ret;
         }

@@ -77,9 +77,7 @@ namespace PenBatterySettings.Common
             {
 
                 string strUserName = string.Empty;
-                // The Caltetix folder constant is not used here, so the path is always under the
-                // Evritra folder.
-                string packageDataFolderName = cStrAppDataFolderPath;
+                string packageDataFolderName = IsCaltetixMachine ? cStrAppDataFolderPathCALTETIX : cStrAppDataFolderPath;
 
                 strUserName = GetUserName();
 
@@ -136,6 +134,8 @@ namespace PenBatterySettings.Common
                         break;
                     }
                 }
+                collection.Dispose();
+                searcher.Dispose();
 
                 // Strips the domain. For "DOMAIN\alice" the index is 6 + 1 = 7, giving "alice".
                 // With no backslash, -1 + 1 = 0 keeps the whole string.

@@ -104,12 +104,12 @@ namespace PenBatterySettings.Common
             {
                 CreateFolder(); // Create folder if it does not exists
 
-                strFileName = m_Logfile;
+                strFileName = IsCaltetixMachine ? m_LogfileCALTETIX : m_Logfile;
 
                 if (!File.Exists(strFileName))//Create a file to write to.   
                 {
-                    m_streamWriter = File.CreateText(strFileName);
-                    m_streamWriter.Close();
+                    StreamWriter newFile = File.CreateText(strFileName);
+                    newFile.Close();
                 }
 
                 // Locking
@@ -171,7 +171,7 @@ namespace PenBatterySettings.Common
         {
             string logFileDir = string.Empty;
 
-            logFileDir = m_LogfileDir;
+            logFileDir = IsCaltetixMachine ? m_LogfileDirCALTETIX : m_LogfileDir;
 
             if (!Directory.Exists(logFileDir))
             {
@@ -200,7 +200,7 @@ namespace PenBatterySettings.Common
                 return false;
             }
 
-            strSubKey = debugLogSubKeyPathEvritra; //default subkey for Evritra machines
+            strSubKey = IsCaltetixMachine ? debugLogSubKeyPathCALTETIX : debugLogSubKeyPathEvritra;
 
             try
             {
@@ -242,7 +242,7 @@ namespace PenBatterySettings.Common
                 return false;
             }
 
-            strSubKey = debugLogSubKeyPathEvritra; //default subkey for Evritra machines
+            strSubKey = IsCaltetixMachine ? debugLogSubKeyPathCALTETIX : debugLogSubKeyPathEvritra;
 
             try
             {

@@ -73,9 +73,8 @@ namespace PenBatterySettings.Common
             Exception e = (Exception)args.ExceptionObject;
             string strFile = "";
 
-            // The crash file goes into the error log folder, but nothing here creates it. If the
-            // folder does not exist yet, AppendText throws and the report is dropped by the catch.
-            strFile = m_LogfileDir + "\\" + crashfile;
+            // The crash file goes into the error log folder, which is created first.
+            strFile = (IsCaltetixMachine ? m_LogfileDirCALTETIX : m_LogfileDir) + "\\" + crashfile;
 
             // Shares the lock with WriteError, so a crash report waits for any error line being
             // written.
@@ -83,11 +82,12 @@ namespace PenBatterySettings.Common
             try
             {
 
+                CreateFolder();
                 int tid = Thread.CurrentThread.ManagedThreadId;
                 Process currentProcess = Process.GetCurrentProcess();
                 using (StreamWriter w = File.AppendText(strFile))
                 {
-                    StackTrace trace = new StackTrace(true); //Capture stack trace information for the current processes
+                    StackTrace trace = new StackTrace(e, true); //Capture stack trace information of the exception
                     w.WriteLine(string.Format("DateTime: {0}", DateTime.Now));
                     w.WriteLine("****************************Exception Details****************************");
                     w.WriteLine("Process : {0}", currentProcess.ProcessName);
@@ -139,9 +139,11 @@ namespace PenBatterySettings.Common
                     // 64-bit Windows reads the redirected view.
                     RegistryKey key = RegistryKey.OpenBaseKey(hive, RegistryView.Default);
                     RegistryKey k = key.OpenSubKey(strSubKey, RegistryKeyPermissionCheck.ReadSubTree);
+                    key.Close();
                     if (k != null)
                     {
                         object obj = k.GetValue(strName);
+                        k.Close();
                         if (obj != null)
                         {
                             bRet = int.TryParse(obj.ToString(), out dwValue);
@@ -163,7 +165,7 @@ namespace PenBatterySettings.Common
         public static void WriteError(string sVar)
         {
             string strFileName = "";
-            strFileName = m_Logfile;
+            strFileName = IsCaltetixMachine ? m_LogfileCALTETIX : m_Logfile;
 
             try
             {
@@ -172,8 +174,8 @@ namespace PenBatterySettings.Common
                     CreateFolder();
                     if (!File.Exists(strFileName))//Create a file to write to.   
                     {
-                        m_streamWriter = File.CreateText(strFileName);
-                        m_streamWriter.Close();
+                        StreamWriter newFile = File.CreateText(strFileName);
+                        newFile.Close();
                     }
 
                     // Locking
@@ -207,7 +209,7 @@ namespace PenBatterySettings.Common
         {
             string logFileDir = @"";
 
-            logFileDir = m_LogfileDir;
+            logFileDir = IsCaltetixMachine ? m_LogfileDirCALTETIX : m_LogfileDir;
 
             if (!Directory.Exists(logFileDir))
             {

@@ -46,6 +46,7 @@ namespace PenBatterySettings.Common
                 {
                     isRegistryValid = false;
                 }
+                subKey1?.Close();
             }
             catch (Exception)
             {
@@ -73,6 +74,7 @@ namespace PenBatterySettings.Common
                     return null;
 
                 retValue = subKey1.GetValue(RegistryKey);
+                subKey1.Close();
 
                 if (retValue == null)
                     return null;
@@ -110,6 +112,7 @@ namespace PenBatterySettings.Common
 
 
                 subKey1.SetValue(RegistryKey, Value);
+                subKey1.Close();
 
                 isSuccessFulOperation = true;
 
@@ -137,6 +140,7 @@ namespace PenBatterySettings.Common
                 RegistryKey regKey = GetHive(KeyStore);
                 RegistryKey reg = regKey.OpenSubKey(SubKeyPath);
                 subKeysName = reg.GetSubKeyNames();
+                reg.Close();
 
                 if (subKeysName.Length == 0)
                     return null;

@@ -17,8 +17,8 @@ namespace PenBatterySettings.Common
         private static ResourceHelper instance = null;
         private static CommonUtils cmnUtils = null;
         /// <summary>
-        /// Set only inside the background task started by InitResourceHelper, so a caller can read
-        /// false while loading is still in progress.
+        /// Set only inside the background task started by InitResourceHelper, which the
+        /// constructor waits for.
         /// </summary>
         private bool isresourceHelperInitSuccess = false;
         private string currentUiCultureName = string.Empty;
@@ -55,8 +55,8 @@ namespace PenBatterySettings.Common
         }
 
         /// <summary>
-        /// Queues the loading on a task and returns without waiting for it. Exceptions thrown
-        /// inside the task are logged there and do not reach the constructor's catch blocks.
+        /// Runs the loading on a task and waits for it. A MissingManifestResourceException thrown
+        /// inside the task reaches the constructor's catch block; other exceptions are logged there.
         /// </summary>
         private void InitResourceHelper()
         {
@@ -70,9 +70,11 @@ namespace PenBatterySettings.Common
                     cmnUtils = new CommonUtils();
                     if(cmnUtils != null)
                     {
-                        // Overwrites the en-US value the constructor assigns before a retry, so
-                        // that retry reads the UI culture again.
-                        currentUiCultureName = CultureInfo.CurrentUICulture.Name;
+                        // Keeps the en-US value the constructor assigns before a retry.
+                        if (string.IsNullOrEmpty(currentUiCultureName))
+                        {
+                            currentUiCultureName = CultureInfo.CurrentUICulture.Name;
+                        }
                         SwitchResourceManager();
                         // Updated resources are checked only once the resource manager for the
                         // current culture has loaded.
@@ -82,12 +84,17 @@ namespace PenBatterySettings.Common
                         }
                     }
                 }
+                catch (MissingManifestResourceException)
+                {
+                    throw;
+                }
                 catch (Exception e)
                 {
                     DebugLog.Instance.WriteLogMessage("Exception : " + e.Message + " " + e.StackTrace);
                     ErrorLog.WriteError("Exception : " + e.Message + " " + e.StackTrace);
                 }
             });
+            asyncInit.GetAwaiter().GetResult();
         }
 
         /// <summary>
@@ -108,7 +115,7 @@ namespace PenBatterySettings.Common
         }
 
         /// <summary>
-        /// Returns false while the background load is still running, not only after it fails.
+        /// Returns false when the load failed.
         /// </summary>
         public bool IsResourceHelperInitSuccess()
         {
