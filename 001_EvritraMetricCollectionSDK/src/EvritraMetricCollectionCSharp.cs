@@ -219,7 +219,7 @@ namespace Evritra.MetricCollectionSDK
 				}
 
 				// True also when collection is switched off; false only when logging threw.
-				retVal = (this.SafeLogEvent(eventData));
+				retVal = this.SafeLogEvent(eventData);
 			}
 			else
 			{
@@ -427,13 +427,11 @@ namespace Evritra.MetricCollectionSDK
 
 		private string GetCurrentTimeZoneOffset()
 		{
-			string retVal = "00:00:00";
 			System.TimeZone tz = System.TimeZone.CurrentTimeZone;
 			// Taken once at construction, so a time zone or daylight saving change later does not
 			// show in eVar4.
 			System.TimeSpan offset = tz.GetUtcOffset(System.DateTime.Now);
-			retVal = (offset < System.TimeSpan.Zero ? "-" : "+") + offset.ToString("hh\\:mm");
-			return retVal;
+			return (offset < System.TimeSpan.Zero ? "-" : "+") + offset.ToString("hh\\:mm");
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -502,9 +500,8 @@ namespace Evritra.MetricCollectionSDK
 				// app; other processes are not covered.
 				lock (LockingVar)
 				{
-					string strAppUserId = string.Empty;
 					// Throws InvalidCastException when the value exists but is not a string.
-					strAppUserId = (string)Microsoft.Win32.Registry.GetValue(GuidRegistryLocation, appName, null);
+					string strAppUserId = (string)Microsoft.Win32.Registry.GetValue(GuidRegistryLocation, appName, null);
 					if (null == strAppUserId)
 					{
 						// create new id and save it

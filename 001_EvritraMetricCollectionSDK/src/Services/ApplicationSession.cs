@@ -32,10 +32,6 @@ namespace Evritra.MetricCollectionSDK.Services
 			_pathToSDKGlobalSettingsRegKey = System.IO.Path.Combine(
 				RegistryConstants.RegistryPathEvritra,
 				RegistryConstants.RegistryPathMain);
-			// Recomputes the same value as the previous statement.
-			_pathToSDKGlobalSettingsRegKey = System.IO.Path.Combine(
-				RegistryConstants.RegistryPathEvritra,
-				RegistryConstants.RegistryPathMain);
 			_pathToSDKGlobalSettingsRegKey = System.IO.Path.Combine(
 				_pathToSDKGlobalSettingsRegKey,
                 RegistryConstants.RegistrySDKGlobalSettingsPath);

@@ -171,14 +171,14 @@ namespace Evritra.MetricCollectionSDK.Services
         /// </summary>
         private void ParseSMBiosTable()
         {
-            byte _brandType = 0;
-            byte _enclosureType = 0;
+            byte brandType = 0;
+            byte enclosureType = 0;
             String serialNumberFromSystemInfo = null;
             String serialNumberFromBiosInfo = null;
 
             if (null != raw && (0 < raw.Length))
             {
-                int stringsFound = 0;
+                int structuresFound = 0;
                 int i;
                 for (i = 0; i < raw.Length;)
                 {
@@ -187,13 +187,13 @@ namespace Evritra.MetricCollectionSDK.Services
                         try
                         {
                             // An out-of-range index here is swallowed, leaving both types at zero.
-                            _brandType = (byte)(raw[i + 16] & 0x07);
-                            _enclosureType = (byte)((raw[i + 16] & 0xF8) >> 3);
+                            brandType = (byte)(raw[i + 16] & 0x07);
+                            enclosureType = (byte)((raw[i + 16] & 0xF8) >> 3);
                         }
                         catch
                         {
                         }
-                        if (3 <= ++stringsFound)
+                        if (3 <= ++structuresFound)
                         {
                             break;
                         }
@@ -217,7 +217,7 @@ namespace Evritra.MetricCollectionSDK.Services
                                 family = GetString(raw[i + 26], i);
                             }
                         }
-                        if (3 <= ++stringsFound)
+                        if (3 <= ++structuresFound)
                         {
                             break;
                         }
@@ -225,7 +225,7 @@ namespace Evritra.MetricCollectionSDK.Services
                     else if (2 == raw[i])
                     {
                         serialNumberFromBiosInfo = GetString(raw[i + 7], i);
-                        if (3 <= ++stringsFound)
+                        if (3 <= ++structuresFound)
                         {
                             break;
                         }
@@ -238,7 +238,7 @@ namespace Evritra.MetricCollectionSDK.Services
                 // offset 16.
                 if (null == serialNumber)
                 {
-                    if (IsIdeaPad(_brandType, _enclosureType))
+                    if (IsIdeaPad(brandType, enclosureType))
                     {
                         serialNumber = serialNumberFromBiosInfo;
                     }
@@ -250,9 +250,9 @@ namespace Evritra.MetricCollectionSDK.Services
             }
         }
 
-        private bool IsIdeaPad(byte _brandType, byte _enclosureType)
+        private bool IsIdeaPad(byte brandType, byte enclosureType)
         {
-            return (_brandType == 0x3) && (_enclosureType == 0x02);
+            return (brandType == 0x3) && (enclosureType == 0x02);
         }
 
         /// <summary>
