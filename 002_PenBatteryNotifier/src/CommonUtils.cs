@@ -33,7 +33,7 @@ namespace PenBatteryNotifier
         string m_strSvcVersionFileName = string.Empty;
         string m_strRequestFileName = string.Empty;
         string m_strOpenSectionFileName = string.Empty;
-        string m_sServicecWatchPath = string.Empty;
+        string m_sServiceWatchPath = string.Empty;
         string m_strPenBattLvlFileName = string.Empty;
         object m_object = new object();
         System.Collections.Specialized.NameValueCollection appSettings;
@@ -66,7 +66,7 @@ namespace PenBatteryNotifier
         public enum readSwitch { LocalLogSwitch, MetricsLogSwitch}
         public enum LogAccessType { LOCAL = readSwitch.LocalLogSwitch, METRICS = readSwitch.MetricsLogSwitch }
         /// <summary>
-        /// The pen types of ActivePenDeviceTypes; the literals 1 and 3 used for MCU and SCAP rely on them.
+        /// The pen types of ActivePenDeviceTypes.
         /// </summary>
         public enum DeviceType { MCU_AAAA = ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA, MCU_HID = ActivePenDeviceTypes.DEVICE_TYPE_ASIC_AAAA, SCAP = ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA }
         public enum BatteryLevels { LEVEL0, LEVEL1, LEVEL2, LEVEL3, LEVEL4, LEVEL5 }
@@ -183,17 +183,17 @@ namespace PenBatteryNotifier
 
         public int ReadDemoInterval()
         {
-            string MetricsLogInterval = string.Empty;
+            string demoReadInterval = string.Empty;
             Int32 DemoLogInterval;
 
             try
             {
                 if (appSettings != null)
                 {
-                    MetricsLogInterval = appSettings["DemoReadInterval"];
+                    demoReadInterval = appSettings["DemoReadInterval"];
                     // Convert.ToInt32 of a null setting returns 0, so a missing DemoReadInterval
                     // gives 0, not 1. Only a non-numeric value throws and falls back to 1.
-                    DemoLogInterval = Convert.ToInt32(MetricsLogInterval);
+                    DemoLogInterval = Convert.ToInt32(demoReadInterval);
                 }
                 else
                 {
@@ -316,16 +316,15 @@ namespace PenBatteryNotifier
 
         public int GetUserNotifyInterval()
         {
-            // The literals 1 and 3 are passed as PenType values and must match the integer values
-            // of DeviceType.MCU_AAAA and DeviceType.SCAP. Any other value leaves the field at its previous
-            // value.
-            ParseUserNotifyInterval(1);
+            // Any PenType other than DeviceType.MCU_AAAA and DeviceType.SCAP leaves the field at
+            // its previous value.
+            ParseUserNotifyInterval((int)DeviceType.MCU_AAAA);
             return UserNotifyIntervalMinutes;
         }
 
         public int GetSCapPenUserNotifyInterval()
         {
-            ParseUserNotifyInterval(3);
+            ParseUserNotifyInterval((int)DeviceType.SCAP);
             return SCapPenUserNotifyIntervalMinutes;
         }
 
@@ -571,7 +570,7 @@ namespace PenBatteryNotifier
             WriteBatteryStatusAndUserNotifyTime(latestBatteryLevel, CurrentPenDeviceId, level);
         }
 
-        private string GetbaseFolder()
+        private string GetBaseFolder()
         {
             return System.Environment.GetEnvironmentVariable("SystemDrive") + "\\Users" + "\\";
         }
@@ -581,7 +580,7 @@ namespace PenBatteryNotifier
             PenBatteryLevelsCollection penRecordsXml = null;
             try
             {
-                ResetFileWatherPathIfMetroExists();
+                ResetFileWatcherPathIfMetroExists();
                 if (!string.IsNullOrEmpty(m_strPenBattLvlFileName))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(PenBatteryLevelsCollection));
@@ -613,7 +612,7 @@ namespace PenBatteryNotifier
             AppResponse responseXml = null;
             try
             {
-                ResetFileWatherPathIfMetroExists();
+                ResetFileWatcherPathIfMetroExists();
                 if (!string.IsNullOrEmpty(m_strResponseFileName))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(AppResponse));
@@ -891,7 +890,7 @@ namespace PenBatteryNotifier
         {
             try
             {
-                ResetFileWatherPathIfMetroExists();
+                ResetFileWatcherPathIfMetroExists();
                 if (!string.IsNullOrEmpty(m_strPenBattLvlFileName))
                 {
                     if (!File.Exists(m_strPenBattLvlFileName))
@@ -917,7 +916,7 @@ namespace PenBatteryNotifier
         {
             try
             {
-                ResetFileWatherPathIfMetroExists();
+                ResetFileWatcherPathIfMetroExists();
                 if (!string.IsNullOrEmpty(m_strResponseFileName))
                 {
                     if (!File.Exists(m_strResponseFileName))
@@ -1181,7 +1180,7 @@ namespace PenBatteryNotifier
                 AppResponse readXml = ReadLastAppResponse();
                 // A file that could not be read gives null here, which counts as not displayed and
                 // allows the toast.
-                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, "Level1"))
+                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, CommonConstants.Level1String))
                     return false;
             }
             catch (Exception ex)
@@ -1197,7 +1196,7 @@ namespace PenBatteryNotifier
             try
             {
                 AppResponse readXml = ReadLastAppResponse();
-                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, "Level4"))
+                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, CommonConstants.Level4String))
                     return false;
             }
             catch (Exception ex)
@@ -1213,7 +1212,7 @@ namespace PenBatteryNotifier
             try
             {
                 AppResponse readXml = ReadLastAppResponse();
-                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, "Level5"))
+                if (!IsBatteryLevelMessageDisplayed(readXml, CurrentPenDeviceId, CommonConstants.Level5String))
                     return false;
             }
             catch (Exception ex)
@@ -1392,11 +1391,11 @@ namespace PenBatteryNotifier
                 return false;
 
             // Only if both flag are true then display the msg.
-            if (IsAllLevelMsgDisplayAllowed(PenType, level) && IsLeveMessageDisplayAllowed(PenType, level))
+            if (IsAllLevelMsgDisplayAllowed(PenType, level) && IsLevelMessageDisplayAllowed(PenType, level))
                 return true;
 
             // If not allowed through CatchAll flag.
-            if (IsAllLevelMsgDisplayAllowed(PenType, level) && !IsLeveMessageDisplayAllowed(PenType, level))
+            if (IsAllLevelMsgDisplayAllowed(PenType, level) && !IsLevelMessageDisplayAllowed(PenType, level))
                 return false;
             
             return false;
@@ -1407,22 +1406,22 @@ namespace PenBatteryNotifier
             bool bRet = false;
             object readval = null;
             string RegKeyPath = GetRegistryPath(PenType);
-            string RegKeyName = "AllowAllBatteryLevelMsg";
+            string RegKeyName = CommonConstants.RegKeyAllowAllBattMsg;
             try
             {
-                // Hive 3 overrides hive 1 whenever the subkey exists there, even if the catch-all
-                // value is missing in hive 3.
-                if (regHlpr.IsRegSubKeyValid(3, RegKeyPath))
+                // HKEY_CURRENT_USER overrides HKEY_LOCAL_MACHINE whenever the subkey exists there,
+                // even if the catch-all value is missing in HKEY_CURRENT_USER.
+                if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(3, RegKeyPath, RegKeyName);
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath, RegKeyName);
                     // If the value is absent, readval is null and ToString throws. The catch then
                     // returns false, so a missing catch-all flag blocks every level message.
                     bRet = Convert.ToBoolean(readval.ToString());
                     DebugLog.Instance.OutputDbgString("IsAllLevelMsgDisplayAllowed() ==> readval = " + readval.ToString() + " bRet = " + Convert.ToBoolean(readval.ToString()));
                 }
-                else if (regHlpr.IsRegSubKeyValid(1, RegKeyPath))
+                else if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(1, RegKeyPath, RegKeyName);
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath, RegKeyName);
                     bRet = Convert.ToBoolean(readval.ToString());
                     DebugLog.Instance.OutputDbgString("IsAllLevelMsgDisplayAllowed() ==> readval = " + readval.ToString() + " bRet = " + Convert.ToBoolean(readval.ToString()));
                 }
@@ -1432,7 +1431,7 @@ namespace PenBatteryNotifier
             }
             return bRet;
         }
-        private bool IsLeveMessageDisplayAllowed(int PenType, string level)
+        private bool IsLevelMessageDisplayAllowed(int PenType, string level)
         {
             bool bRet = false;
             object readval = null;
@@ -1440,16 +1439,16 @@ namespace PenBatteryNotifier
             string RegKeyName = GetRegistryKey(level);
             try
             {
-                // Hive 3 (the per-user store, as the log text says HKCU) is checked before hive 1.
-                // Once the path exists under hive 3, hive 1 is not consulted even if the value is
+                // HKEY_CURRENT_USER is checked before HKEY_LOCAL_MACHINE. Once the path exists
+                // under HKEY_CURRENT_USER, HKEY_LOCAL_MACHINE is not consulted even if the value is
                 // absent there.
-                if (regHlpr.IsRegSubKeyValid(3, RegKeyPath))
+                if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(3, RegKeyPath, RegKeyName);
-                    // A missing per-level value under hive 3 counts as allowed, so a user key with
-                    // only the catch-all flag still lets every level through. Under hive 1 a
-                    // missing value makes ReadRegistryKey's result null, ToString throws, and the
-                    // catch leaves the result false.
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath, RegKeyName);
+                    // A missing per-level value under HKEY_CURRENT_USER counts as allowed, so a user
+                    // key with only the catch-all flag still lets every level through. Under
+                    // HKEY_LOCAL_MACHINE a missing value makes ReadRegistryKey's result null,
+                    // ToString throws, and the catch leaves the result false.
                     if(readval == null)
                     {
                         bRet = true;
@@ -1463,9 +1462,9 @@ namespace PenBatteryNotifier
                         DebugLog.Instance.OutputDbgString("IsLevelMsgDisplayAllowed() ==> HKCU ==> readval = " + readval.ToString() + " bRet = " + Convert.ToBoolean(readval.ToString()));
                     }
                 }
-                else if (regHlpr.IsRegSubKeyValid(1, RegKeyPath))
+                else if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(1, RegKeyPath, RegKeyName);
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath, RegKeyName);
                     bRet = Convert.ToBoolean(readval.ToString());
                     DebugLog.Instance.OutputDbgString("IsLevelMsgDisplayAllowed() ==> readval = " + readval.ToString() + " bRet = " + Convert.ToBoolean(readval.ToString()));
                 }
@@ -1477,10 +1476,10 @@ namespace PenBatteryNotifier
         }
         public void SetLowBatteryNotificationRegistry(bool enabled)
         {
-            // The catch-all flag is always written under the MCU path in hive 3. Reads for SCAP
+            // The catch-all flag is always written under the MCU path in HKEY_CURRENT_USER. Reads for SCAP
             // pens look under the SuperCap path, so SCAP pens never see a value written here.
-            string RegKeyPath = GetRegistryPath(1); // CatchAll flag is only for MCU Pen
-            string RegKeyName = "AllowAllBatteryLevelMsg";
+            string RegKeyPath = GetRegistryPath((int)DeviceType.MCU_AAAA); // CatchAll flag is only for MCU Pen
+            string RegKeyName = CommonConstants.RegKeyAllowAllBattMsg;
             SetLowBatteryNotificationRegistryValues(enabled, RegKeyPath, RegKeyName);
         }
 
@@ -1491,7 +1490,7 @@ namespace PenBatteryNotifier
             {
                 // The value is stored as the string "True" or "False", which Convert.ToBoolean
                 // reads back.
-                bRet = regHlpr.WriteRegistryKey(3, RegKeyPath, RegKeyName, Convert.ToString(enabled));
+                bRet = regHlpr.WriteRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath, RegKeyName, Convert.ToString(enabled));
 
                 if (!bRet)
                     DebugLog.Instance.OutputDbgString("SetLowBatteryNotificationRegistryValues() Failed for  ==> RegKeyName = " + RegKeyName);
@@ -1522,12 +1521,12 @@ namespace PenBatteryNotifier
             // gives an empty key name.
             switch (level)
             {
-                case "Level1":
-                    return "AllowLevel1LowBattMsg";
-                case "Level4":
-                    return "AllowLevel4LowBattMsg";
-                case "Level5":
-                    return "AllowLevel5LowBattMsg";
+                case CommonConstants.Level1String:
+                    return CommonConstants.RegKeyAllowLevel1BattMsg;
+                case CommonConstants.Level4String:
+                    return CommonConstants.RegKeyAllowLevel4BattMsg;
+                case CommonConstants.Level5String:
+                    return CommonConstants.RegKeyAllowLevel5BattMsg;
             }
             return string.Empty;
         }
@@ -1548,7 +1547,7 @@ namespace PenBatteryNotifier
                         // The path is
                         // %SystemDrive%\\Users\\<user>\\AppData\\Local\\Evritra (or CALTETIX)\\<PenAppDataFolder>.
                         // It is built by hand, so a profile stored elsewhere is not found.
-                        folderPath = GetbaseFolder() + usrname + strbasepath + m_strLEPackageName;
+                        folderPath = GetBaseFolder() + usrname + strbasepath + m_strLEPackageName;
                         UserFolderPath = folderPath;
                         if (!Directory.Exists(folderPath))
                         {
@@ -1568,7 +1567,7 @@ namespace PenBatteryNotifier
         /// recomputes the file paths on each call, so the target file follows the logged-on user.
         /// When the user name or package folder is empty, the old paths are left as they were.
         /// </summary>
-        private void ResetFileWatherPathIfMetroExists()
+        private void ResetFileWatcherPathIfMetroExists()
         {
             try
             {
@@ -1581,7 +1580,7 @@ namespace PenBatteryNotifier
                     if (!string.IsNullOrEmpty(m_strLEPackageName))
                     {
                         string folderPath = string.Empty;
-                        folderPath = GetbaseFolder() + usrname + basepath + m_strLEPackageName;
+                        folderPath = GetBaseFolder() + usrname + basepath + m_strLEPackageName;
                         UserFolderPath = folderPath;                        
 
                         if (!System.IO.Directory.Exists(folderPath))
@@ -1599,7 +1598,7 @@ namespace PenBatteryNotifier
                         }
                         else
                         {
-                            m_sServicecWatchPath = m_strRequestFileName = m_strResponseFileName =
+                            m_sServiceWatchPath = m_strRequestFileName = m_strResponseFileName =
                             m_strPenBattLvlFileName = m_strSvcVersionFileName = string.Empty;
                             DebugLog.Instance.OutputDbgString("Could Not find AppData Directory for Response file");
                         }
@@ -1689,14 +1688,14 @@ namespace PenBatteryNotifier
         {
             string appReleaseVersion = string.Empty;
             object readval = null;
-            string RegKeyPath = "SOFTWARE\\Evritra\\LowBatteryNotifier";
-            string RegKeyName = "Release";
+            string RegKeyPath = CommonConstants.RegSubKeyRootPath;
+            string RegKeyName = CommonConstants.RegKeyAppReleaseVersion;
 
             try
             {
-                if (regHlpr.IsRegSubKeyValid(1, RegKeyPath))
+                if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(1, RegKeyPath, RegKeyName);
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath, RegKeyName);
                     // A missing Release value throws on ToString, and the catch leaves the result
                     // empty.
                     appReleaseVersion = readval.ToString();
@@ -1713,15 +1712,15 @@ namespace PenBatteryNotifier
         {
             string pbnVersion = string.Empty;
             object readval = null;
-            string RegKeyPath = "SOFTWARE\\Evritra\\LowBatteryNotifier";
-            string RegKeyName = "PBN_Version";
+            string RegKeyPath = CommonConstants.RegSubKeyRootPath;
+            string RegKeyName = CommonConstants.RegKeyPBNAppVersion;
 
             try
             {
-                // Only hive 1 is read for the version, with no per-user override.
-                if (regHlpr.IsRegSubKeyValid(1, RegKeyPath))
+                // Only HKEY_LOCAL_MACHINE is read for the version, with no per-user override.
+                if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(1, RegKeyPath, RegKeyName);
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath, RegKeyName);
                     pbnVersion = readval.ToString();
                 }
             }
@@ -1733,23 +1732,23 @@ namespace PenBatteryNotifier
         }
         public bool IsSCAPPenIntroDisplayAllowed()
         {
-            bool bIsSCAPPenIntroDisplayAllowed = false;
+            bool bDoNotShowSCAPIntro = false;
             object readval = null;
-            string RegKeyPath = "SOFTWARE\\Evritra\\LowBatteryNotifier";
-            string RegKeyName = "DoNotShowSCAPIntro";
+            string RegKeyPath = CommonConstants.RegSubKeyRootPath;
+            string RegKeyName = CommonConstants.RegKeyDonotShowSCAPIntro;
 
             try
             {
                 // The per-user hive wins when its subkey exists, as for the battery message flags.
-                if (regHlpr.IsRegSubKeyValid(3, RegKeyPath))
+                if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(3, RegKeyPath, RegKeyName);
-                    bIsSCAPPenIntroDisplayAllowed = Convert.ToBoolean(readval.ToString());
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, RegKeyPath, RegKeyName);
+                    bDoNotShowSCAPIntro = Convert.ToBoolean(readval.ToString());
                 }
-                else if (regHlpr.IsRegSubKeyValid(1, RegKeyPath))
+                else if (regHlpr.IsRegSubKeyValid((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath))
                 {
-                    readval = regHlpr.ReadRegistryKey(1, RegKeyPath, RegKeyName);
-                    bIsSCAPPenIntroDisplayAllowed = Convert.ToBoolean(readval.ToString());
+                    readval = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_LOCAL_MACHINE, RegKeyPath, RegKeyName);
+                    bDoNotShowSCAPIntro = Convert.ToBoolean(readval.ToString());
                 }
             }
             catch (Exception ex)
@@ -1758,7 +1757,7 @@ namespace PenBatteryNotifier
             // The registry value is named DoNotShowSCAPIntro, so the result is inverted. A true
             // value hides the intro. A missing key, or a value that cannot be parsed as a boolean,
             // leaves the flag false and the intro allowed.
-            return !bIsSCAPPenIntroDisplayAllowed;
+            return !bDoNotShowSCAPIntro;
         }
 
     }

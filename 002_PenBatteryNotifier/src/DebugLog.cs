@@ -166,13 +166,13 @@ namespace PenBatteryNotifier
 
             try
             {
-                bool isValid = regHelper.IsRegSubKeyValid((int)RegiestryHives.HKEY_CURRENT_USER, debugLogSubKeyPath);
+                bool isValid = regHelper.IsRegSubKeyValid((int)RegistryHives.HKEY_CURRENT_USER, debugLogSubKeyPath);
                 if (!isValid)
                 {
                     return false; 
                 }
 
-                object DebugLogFlag = regHelper.ReadRegistryKey((int)RegiestryHives.HKEY_CURRENT_USER, debugLogSubKeyPath, debugLogWritetoFileValueName);
+                object DebugLogFlag = regHelper.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, debugLogSubKeyPath, debugLogWritetoFileValueName);
                 bool result = Convert.ToBoolean(DebugLogFlag.ToString().ToUpper());
                 IsDebugLogEnabled = result;
 
@@ -205,13 +205,13 @@ namespace PenBatteryNotifier
 
             try
             {
-                bool isValid = regHelper.IsRegSubKeyValid((int)RegiestryHives.HKEY_CURRENT_USER, debugLogSubKeyPath);
+                bool isValid = regHelper.IsRegSubKeyValid((int)RegistryHives.HKEY_CURRENT_USER, debugLogSubKeyPath);
                 if (!isValid)
                 {
                     return false;
                 }
 
-                object DebugLogFlag = regHelper.ReadRegistryKey((int)RegiestryHives.HKEY_CURRENT_USER, debugLogSubKeyPath, hidoutputlogstofileValueName);
+                object DebugLogFlag = regHelper.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, debugLogSubKeyPath, hidoutputlogstofileValueName);
                 bool result = Convert.ToBoolean(DebugLogFlag.ToString().ToUpper());
                 IsDebugLogEnabled = result;
 

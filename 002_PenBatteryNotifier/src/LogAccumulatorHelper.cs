@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.Windows;
-using System.Windows.Media.Animation;
-using System.Xml.Serialization;
-using System.Data.SqlTypes;
 
 namespace PenBatteryNotifier
 {

@@ -77,7 +77,7 @@ namespace PenBatteryNotifier
         List<List<string>> levels = new List<List<string>>();
         #endregion
 
-        #region CALTETIXMachine_Business_Requirements
+        #region CALTETIXMachine
         private bool isCaltetixMachine = false;
         private SystemInformationValidator sysInfoValidator = new SystemInformationValidator();
         #endregion
@@ -87,11 +87,11 @@ namespace PenBatteryNotifier
         private bool IsHidOutputLogsEnabled = false;
         #endregion
 
-        #region LocalToemCollection_Development
+        #region LocalLogging
         string programDataDir = string.Empty;
         #endregion
 
-        #region MultiInstanceHQ_Add_Dataflow
+        #region CommandLine
         StringBuilder cmdlinesb = new StringBuilder();
         string cmdline = string.Empty;
         #endregion
@@ -131,7 +131,7 @@ namespace PenBatteryNotifier
                         hWnd = InteropHelper.FindWindow(null, "MainWindow - Active Pen Low Battery Notifier");
                         // The running instance handles WM_USER_START_PENSETTINGS by reading its
                         // own release version. The second instance then shuts itself down.
-                        InteropHelper.SendMessage(hWnd, (uint)(WM_USER_START_PENSETTINGS), (IntPtr)(0), (IntPtr)(releaseId));
+                        InteropHelper.SendMessage(hWnd, (uint)WM_USER_START_PENSETTINGS, IntPtr.Zero, (IntPtr)releaseId);
                         DebugLog.Instance.OutputDbgString("Evritra Active Pen Low Battery Notifier:  Already running");
                         Application.Current.Shutdown();
                     }
@@ -244,7 +244,7 @@ namespace PenBatteryNotifier
                 {
                     //Registering window message hook
                     s.AddHook(new HwndSourceHook(MessageProc));
-                    //Register for pen events in the MCU_HID.dll
+                    //Register for pen events in PenEventslib.dll
                     InteropHelper.RegisterForPenEventsNotification(s.Handle.ToInt32(), IsHidOutputLogsEnabled, cmnUtils.UserFolderPath);
                 }
             }
@@ -258,8 +258,8 @@ namespace PenBatteryNotifier
         {
             // "endcmdl" marks the end of one command line. The receiver runs nothing until it
             // arrives.
-            PipeClient.Instance.Send(cmdlineargs, "PBNCommPipe", 1000);
-            PipeClient.Instance.Send("endcmdl", "PBNCommPipe", 1000);
+            PipeClient.Instance.Send(cmdlineargs, CommonConstants.pipename, 1000);
+            PipeClient.Instance.Send(CommonConstants.endpipestr, CommonConstants.pipename, 1000);
         }
 
         private void PipesMessageHandler(string message)
@@ -268,7 +268,7 @@ namespace PenBatteryNotifier
             {
                 // Parts are joined with single spaces and trimmed at the end. For example,
                 // "Release2" followed by "endcmdl" gives "Release2".
-                if (message != "endcmdl")
+                if (message != CommonConstants.endpipestr)
                 {
                     cmdlinesb.Append(message);
                     cmdlinesb.Append(" ");
@@ -290,11 +290,11 @@ namespace PenBatteryNotifier
         /// </summary>
         private int GetReleaseId(string appreleaseversion)
         {
-            if (appreleaseversion.Contains("Release1"))
+            if (appreleaseversion.Contains(CommonConstants.release1part))
             {
                 return 1;
             }
-            else if (appreleaseversion.Contains("Release2"))
+            else if (appreleaseversion.Contains(CommonConstants.release2part))
             {
                 return 2;
             }
@@ -605,10 +605,10 @@ namespace PenBatteryNotifier
                             if (!cmnUtils.IsLevel4MessageDisplayedSCAP(CurrentPenDeviceId))
                             {
                                 DebugLog.Instance.OutputDbgString("ShowToastForSuperCap() Called for Level4 Message");
-                                ShowToastForSuperCap("Level4", CurrentPenDeviceId);
+                                ShowToastForSuperCap(CommonConstants.Level4String, CurrentPenDeviceId);
                                 // Showing the level-4 message marks Level1 as not displayed, so a
                                 // later level-1 majority can notify again.
-                                cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, "Level1", false);
+                                cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, CommonConstants.Level1String, false);
                                 return;
                             }
                         }
@@ -622,7 +622,7 @@ namespace PenBatteryNotifier
                             if (!cmnUtils.IsLevel5MessageDisplayedSCAP(CurrentPenDeviceId))
                             {
                                 DebugLog.Instance.OutputDbgString("ShowToastForSuperCap() Called for Level5 Message");
-                                ShowToastForSuperCap("Level5", CurrentPenDeviceId);
+                                ShowToastForSuperCap(CommonConstants.Level5String, CurrentPenDeviceId);
                                 return;
                             }
                         }
@@ -636,34 +636,34 @@ namespace PenBatteryNotifier
                             // A level-1 message is shown only after a level-4 or level-5 record
                             // exists for this pen. A pen that has only ever been at level 1 gets
                             // no toast.
-                            if (!cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level4") && !cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level5"))
+                            if (!cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level4String) && !cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level5String))
                             {
                                 return;
                             }
-                            if (!cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level4") && cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level5"))
+                            if (!cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level4String) && cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level5String))
                             {
                                 //Level5(milestone) is reported but level4(warning) is not reported at all
                                 if (!cmnUtils.IsLevel1MessageDisplayedSCAP(CurrentPenDeviceId))
                                 {
                                     DebugLog.Instance.OutputDbgString("ShowToastForSuperCap() Called for Level1 Message");
-                                    ShowToastForSuperCap("Level1", CurrentPenDeviceId);
+                                    ShowToastForSuperCap(CommonConstants.Level1String, CurrentPenDeviceId);
                                     // Level5 is marked as not displayed again so that a later
                                     // level-5 majority can notify again.
-                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, "Level5", false);
+                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, CommonConstants.Level5String, false);
                                     return;
                                 }
                             }
-                            else if (cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level4") && cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, "Level5"))
+                            else if (cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level4String) && cmnUtils.IsBatteryLevelElementPresent(CurrentPenDeviceId, CommonConstants.Level5String))
                             {
                                 //Level4 (warning) is reported, then level5(milestone) is reported, then only notify level1
                                 if (!cmnUtils.IsLevel1MessageDisplayedSCAP(CurrentPenDeviceId))
                                 {
                                     DebugLog.Instance.OutputDbgString("ShowToastForSuperCap() Called for Level1 Message");
-                                    ShowToastForSuperCap("Level1", CurrentPenDeviceId);
+                                    ShowToastForSuperCap(CommonConstants.Level1String, CurrentPenDeviceId);
                                     // Both Level4 and Level5 are marked as not displayed again, so
                                     // the next drain cycle can warn again.
-                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, "Level4", false);
-                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, "Level5", false);
+                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, CommonConstants.Level4String, false);
+                                    cmnUtils.SetLevelMessageDisplayed(CurrentPenDeviceId, CommonConstants.Level5String, false);
                                     return;
                                 }
                             }
@@ -692,7 +692,7 @@ namespace PenBatteryNotifier
                                 return;
                             }
                             DebugLog.Instance.OutputDbgString("Battery Level 5 is most repeated value. Going to show toast");
-                            ShowToast("Level5", CurrentPenDeviceId);
+                            ShowToast(CommonConstants.Level5String, CurrentPenDeviceId);
                         }
                         else
                         {
@@ -720,7 +720,7 @@ namespace PenBatteryNotifier
                                 return;
                             }
                             DebugLog.Instance.OutputDbgString("Battery Level 5 is most repeated value. Going to show toast");
-                            ShowToast("Level5", CurrentPenDeviceId);
+                            ShowToast(CommonConstants.Level5String, CurrentPenDeviceId);
                         }
                         else
                         {
@@ -1181,14 +1181,14 @@ namespace PenBatteryNotifier
             DateTime nDisplayNow;
             long lastLogTicks = 0;
             long currTicks;
-            int userMetricsLogInterval = (1 * 24 * 60);
+            int userLocalLogInterval = (1 * 24 * 60);
 
             nDisplayNow = DateTime.Now;
 
             try
             {
                 //Logging time settings
-                userMetricsLogInterval = cmnUtils.GetMetricsLogsInterval((int)CommonUtils.LogAccessType.LOCAL);
+                userLocalLogInterval = cmnUtils.GetMetricsLogsInterval((int)CommonUtils.LogAccessType.LOCAL);
 
                 //Timestamps
                 lastLogTicks = cmnUtils.GetLastLocalBatteryStatusLogTimeTicks();
@@ -1201,18 +1201,18 @@ namespace PenBatteryNotifier
                 // handler has stopped it.
                 if (nSpan.TotalSeconds <= 60)
                 {
-                    UpdateLocalBatteryLogTimer(userMetricsLogInterval * 60 * 1000);
+                    UpdateLocalBatteryLogTimer(userLocalLogInterval * 60 * 1000);
                     return;
                 }
                 if (nSpan.TotalMinutes == 0)
                 {
-                    UpdateLocalBatteryLogTimer(userMetricsLogInterval * 60 * 1000);
+                    UpdateLocalBatteryLogTimer(userLocalLogInterval * 60 * 1000);
                     return;
                 }
 
-                if (nSpan.TotalMinutes < userMetricsLogInterval)
+                if (nSpan.TotalMinutes < userLocalLogInterval)
                 {
-                    UpdateLocalBatteryLogTimer(userMetricsLogInterval * 60 * 1000);
+                    UpdateLocalBatteryLogTimer(userLocalLogInterval * 60 * 1000);
                     return;
                 }
                 else
@@ -1221,12 +1221,12 @@ namespace PenBatteryNotifier
                     nTickCount = Environment.TickCount;
 
                     //Log the battery status now
-                    string batteryLevel = LogLocalBatteryStatus(userMetricsLogInterval);
+                    string batteryLevel = LogLocalBatteryStatus(userLocalLogInterval);
 
                     //Update the latest batteryLevel
                     cmnUtils.SetLatestLocalBatteryLogTime(CurrentPenDeviceId, batteryLevel);
 
-                    UpdateLocalBatteryLogTimer(userMetricsLogInterval * 60 * 1000);
+                    UpdateLocalBatteryLogTimer(userLocalLogInterval * 60 * 1000);
                 }
             }
             catch (Exception ex)
@@ -1761,15 +1761,15 @@ namespace PenBatteryNotifier
 
         private bool IsLevel5MsgDisplayAllowed(int PenType)
         {
-            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, "Level5");
+            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, CommonConstants.Level5String);
         }
         private bool IsLevel4MsgDisplayAllowed(int PenType)
         {
-            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, "Level4");
+            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, CommonConstants.Level4String);
         }
         private bool IsLevel1MsgDisplayAllowed(int PenType)
         {
-            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, "Level1");
+            return cmnUtils.IsLevelMsgDisplayAllowed(PenType, CommonConstants.Level1String);
         }
 
         private string GetBatteryLevelString(int CurrentPenBatteryLevel)
@@ -1863,7 +1863,7 @@ namespace PenBatteryNotifier
                 if (toastDisplayFlag)
                 {
                     DebugLog.Instance.OutputDbgString("Demo: Going to display DemoNotification...");
-                    ShowDemoNotification("Level5");
+                    ShowDemoNotification(CommonConstants.Level5String);
                     LastDemoToastDisplayedTicks = System.DateTime.Now.Ticks;
                     toastDisplayFlag = false;
                     EnableAndStartDemoTimer();
@@ -1894,7 +1894,7 @@ namespace PenBatteryNotifier
                     if (toastDisplayFlag)
                     {
                         DebugLog.Instance.OutputDbgString("Demo: Going to display DemoNotification...");
-                        ShowDemoNotification("Level5");
+                        ShowDemoNotification(CommonConstants.Level5String);
                         LastDemoToastDisplayedTicks = System.DateTime.Now.Ticks;
                         toastDisplayFlag = false;
                         EnableAndStartDemoTimer();
@@ -2071,7 +2071,7 @@ namespace PenBatteryNotifier
                     {
                         try
                         {
-                            if (cmdline.Contains("Release1"))
+                            if (cmdline.Contains(CommonConstants.release1part))
                             {
                                 //Start Release-1 task
                                 DebugLog.Instance.OutputDbgString("Starting Release1 Item");
@@ -2082,7 +2082,7 @@ namespace PenBatteryNotifier
                                 // next command line starts empty.
                                 ClearCmdLineStrings();
                             }
-                            else if (cmdline.Contains("Release2"))
+                            else if (cmdline.Contains(CommonConstants.release2part))
                             {
                                 //Start Release-2 tasks
                                 DebugLog.Instance.OutputDbgString("Starting Release2 Item");
@@ -2116,7 +2116,7 @@ namespace PenBatteryNotifier
             {
                 ProcessStartInfo processStartInfo = new ProcessStartInfo();
                 string assemblyLocation = GetAssemblyPath();
-                string filePath = assemblyLocation + "\\PenBatterySettings.exe";
+                string filePath = assemblyLocation + "\\" + CommonConstants.AppName_PenBatterySettings;
                 processStartInfo.FileName = filePath;
                 Process.Start(processStartInfo);
             }

@@ -110,22 +110,22 @@ namespace PenBatteryNotifier
 
         public void LogDailyBatteryStatus(string penDeviceId, string battLevel , string battValue)
         {
-            List<eVarElement> eList = new List<eVarElement>();
+            List<eVarElement> eVars = new List<eVarElement>();
 
-            eList.Add(new eVarElement(
+            eVars.Add(new eVarElement(
                         MetricsConstants.varPenDeviceId,
                         penDeviceId
                         ));
-            eList.Add(new eVarElement(
+            eVars.Add(new eVarElement(
                         MetricsConstants.varBatteryLevel,
                         battLevel
                         ));
-            eList.Add(new eVarElement(
+            eVars.Add(new eVarElement(
                         MetricsConstants.varBatteryValue,
                         battValue
                         ));
 
-            metricCollectionAgent.LogEvent(MetricsConstants.evtDailyBatteryLevelStatus, eList.ToArray());
+            metricCollectionAgent.LogEvent(MetricsConstants.evtDailyBatteryLevelStatus, eVars.ToArray());
         }
     }
 }

@@ -29,8 +29,8 @@ namespace PenBatteryNotifier
                 // Connect to the pipe or wait until the pipe is available.
                 pipeStream.Connect(TimeOut);
                 
-                byte[] _buffer = Encoding.UTF8.GetBytes(SendStr);
-                pipeStream.BeginWrite(_buffer, 0, _buffer.Length, new AsyncCallback(AsyncSend), pipeStream);
+                byte[] buffer = Encoding.UTF8.GetBytes(SendStr);
+                pipeStream.BeginWrite(buffer, 0, buffer.Length, new AsyncCallback(AsyncSend), pipeStream);
             }
             catch (TimeoutException exception)
             {

@@ -4,7 +4,6 @@ using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
-using  PenBatteryNotifier;
 
 namespace PenBatteryNotifier
 {
@@ -30,25 +29,23 @@ namespace PenBatteryNotifier
 
         public event DelegateMessage PipeMessage
         {
-            add { f += value; }
-            remove { f -= value; }
+            add { pipeMessageHandler += value; }
+            remove { pipeMessageHandler -= value; }
         }
         public delegate void DelegateMessage(string Reply);
 
-        DelegateMessage f;
+        DelegateMessage pipeMessageHandler;
         private string _pipeName;
 
         public void Listen(string PipeName, DelegateMessage pipeServerCallback)
         {
             try
             {
-                f = pipeServerCallback;
+                pipeMessageHandler = pipeServerCallback;
                 _pipeName = PipeName;
                 //start listening to the pipe
 
-                System.IO.Pipes.PipeSecurity PsPipeSecurity = null;
-
-                PsPipeSecurity = CreateSystemIOPipeSecurity();
+                System.IO.Pipes.PipeSecurity PsPipeSecurity = CreateSystemIOPipeSecurity();
 
                 NamedPipeServerStream serverStream = NamedPipeServerStreamAcl.Create(PipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances,System.IO.Pipes.PipeTransmissionMode.Byte,System.IO.Pipes.PipeOptions.Asynchronous,buffersize,buffersize,PsPipeSecurity,HandleInheritability.None);
                 serverStream.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), serverStream);
@@ -71,15 +68,13 @@ namespace PenBatteryNotifier
                 int pipeBytesRead = pipeServer.Read(buffer, 0, 255);
                 string strMsg = Encoding.UTF8.GetString(buffer, 0, pipeBytesRead);
 
-                f(strMsg);
+                pipeMessageHandler(strMsg);
 
                 // Close the pipe.
                 pipeServer.Close();
                 pipeServer = null;
 
-                PipeSecurity PsPipeSecurity = null;
-
-                PsPipeSecurity = CreateSystemIOPipeSecurity();
+                PipeSecurity PsPipeSecurity = CreateSystemIOPipeSecurity();
                 // Recursively wait for the connection again and again....
                 pipeServer = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, buffersize, buffersize, PsPipeSecurity, HandleInheritability.None);
                 pipeServer.BeginWaitForConnection(new AsyncCallback(WaitForConnectionCallBack), pipeServer);
@@ -89,7 +84,7 @@ namespace PenBatteryNotifier
                 ErrorLog.WriteError("Exception in PipeServer wait : " + exception.Message + " " + exception.StackTrace);
                 // Close the failed pipe and wait for the next client.
                 ((NamedPipeServerStream)iar.AsyncState).Close();
-                Listen(_pipeName, f);
+                Listen(_pipeName, pipeMessageHandler);
             }
         }
 

@@ -7,7 +7,7 @@ namespace PenBatteryNotifier
     /// <summary>
     /// Hive codes of PenBatterySettings' RegistryHelper.RegKeyHive.
     /// </summary>
-    public enum RegiestryHives
+    public enum RegistryHives
     {
         HKEY_CLASSES_ROOT = PenBatterySettings.Common.RegistryHelper.RegKeyHive.ClassesRoot,
         HKEY_LOCAL_MACHINE = PenBatterySettings.Common.RegistryHelper.RegKeyHive.LocalMachine,
@@ -133,15 +133,15 @@ namespace PenBatteryNotifier
             int status = registryHive;
             switch (status)
             {
-                case (int)RegiestryHives.HKEY_LOCAL_MACHINE:
+                case (int)RegistryHives.HKEY_LOCAL_MACHINE:
                     return Registry.LocalMachine;
-                case (int)RegiestryHives.HKEY_CLASSES_ROOT:
+                case (int)RegistryHives.HKEY_CLASSES_ROOT:
                     return Registry.ClassesRoot;
-                case (int)RegiestryHives.HKEY_CURRENT_USER:
+                case (int)RegistryHives.HKEY_CURRENT_USER:
                     return Registry.CurrentUser;
-                case (int)RegiestryHives.HKEY_USERS:
+                case (int)RegistryHives.HKEY_USERS:
                     return Registry.Users;
-                case (int)RegiestryHives.HKEY_CURRENT_CONFIG:
+                case (int)RegistryHives.HKEY_CURRENT_CONFIG:
                     return Registry.CurrentConfig;
                 default:
                     //the given registry key is not supported

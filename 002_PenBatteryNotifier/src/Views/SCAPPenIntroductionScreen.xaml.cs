@@ -44,7 +44,7 @@ namespace PenBatteryNotifier.Views
         /// </summary>
         public bool IsWindowDisplayedInLastDay()
         {
-            object lastDisplayTime = regHlpr.ReadRegistryKey((int)RegiestryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeySCAPIntroScreenLastDisplayTime);
+            object lastDisplayTime = regHlpr.ReadRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeySCAPIntroScreenLastDisplayTime);
             long ticks;
             return lastDisplayTime != null && long.TryParse(lastDisplayTime.ToString(), out ticks)
                 && (DateTime.Now - new DateTime(ticks)).TotalDays < 1;
@@ -52,14 +52,14 @@ namespace PenBatteryNotifier.Views
 
         public void ShowWindow()
         {
-            regHlpr.WriteRegistryKey((int)RegiestryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeySCAPIntroScreenLastDisplayTime, DateTime.Now.Ticks.ToString());
+            regHlpr.WriteRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeySCAPIntroScreenLastDisplayTime, DateTime.Now.Ticks.ToString());
             IsWindowActive = true;
             Show();
         }
 
         private void DoNotShowCheck_Click(object sender, RoutedEventArgs e)
         {
-            regHlpr.WriteRegistryKey((int)RegiestryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeyDonotShowSCAPIntro, Convert.ToString(DoNotShowCheck.IsChecked == true));
+            regHlpr.WriteRegistryKey((int)RegistryHives.HKEY_CURRENT_USER, CommonConstants.RegSubKeyRootPath, CommonConstants.RegKeyDonotShowSCAPIntro, Convert.ToString(DoNotShowCheck.IsChecked == true));
         }
 
         protected override void OnClosed(EventArgs e)
