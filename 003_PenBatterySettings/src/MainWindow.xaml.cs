@@ -29,15 +29,15 @@ namespace PenBatterySettings
         /// Window message IDs the pen driver posts to the handle registered in Window_Loaded.
         /// MessageProc maps each of the five battery IDs to levels 1 to 5 in that order.
         /// </summary>
-        private const int WT_PROXIMITY = 1025;
-        private const int WT_PROXIMITY_LEAVE = 1026;
-        private const int WT_POINTING_DEVICE_PREPROX = 1027;
-        private const int WT_POINTING_DEVICE_POSTPROX = 1028;
-        private const int BATTERY_PACKET_LEVEL1 = 1029;
-        private const int BATTERY_PACKET_LEVEL2 = 1030;
-        private const int BATTERY_PACKET_LEVEL3 = 1031;
-        private const int BATTERY_PACKET_LEVEL4 = 1032;
-        private const int BATTERY_PACKET_LEVEL5 = 1033;
+        private const int WT_PROXIMITY = PenBatteryUserMessages.WM_USER_PEN_IN_RANGE;
+        private const int WT_PROXIMITY_LEAVE = PenBatteryUserMessages.WM_USER_PEN_OUT_OF_RANGE;
+        private const int WT_POINTING_DEVICE_PREPROX = PenBatteryUserMessages.WM_USER_BARREL_BUTTON_PRESS;
+        private const int WT_POINTING_DEVICE_POSTPROX = PenBatteryUserMessages.WM_USER_BARREL_BUTTON_RELEASE;
+        private const int BATTERY_PACKET_LEVEL1 = PenBatteryUserMessages.WM_USER_BATTERY_LEVEL_1;
+        private const int BATTERY_PACKET_LEVEL2 = PenBatteryUserMessages.WM_USER_BATTERY_LEVEL_2;
+        private const int BATTERY_PACKET_LEVEL3 = PenBatteryUserMessages.WM_USER_BATTERY_LEVEL_3;
+        private const int BATTERY_PACKET_LEVEL4 = PenBatteryUserMessages.WM_USER_BATTERY_LEVEL_4;
+        private const int BATTERY_PACKET_LEVEL5 = PenBatteryUserMessages.WM_USER_BATTERY_LEVEL_5;
 
         /// <summary>
         /// Collects the battery samples and decides which level has been reported most often.
@@ -69,7 +69,7 @@ namespace PenBatterySettings
         /// driver, 103 means the image failed to load, and 104 means another copy is already
         /// running in this session.
         /// </summary>
-        private int appexitcode = 0;
+        private int appexitcode = AppReturnCodes.RETCODE_NOTUSE;
         /// <summary>
         /// Tested before CloseOnSuccess is queued; CloseOnSuccess sets it, so only one shutdown is queued.
         /// </summary>
@@ -104,7 +104,7 @@ namespace PenBatterySettings
             if (sameSessionInstances > 1)
             {
                 DebugLog.Instance.OutputDbgString("TalneVel Pen Low Battery Settings:  Already running");
-                appexitcode = 104;
+                appexitcode = AppReturnCodes.RETCODE_ANOTHERAPPINSTANCERUNNING;
                 // Shutdown is asynchronous, so the constructor still returns and Window_Loaded may
                 // run before the application exits.
                 Application.Current.Shutdown(appexitcode);
@@ -155,7 +155,7 @@ namespace PenBatterySettings
             // argument exits with code 100.
             if (args.Length == 2)
             {
-                if (args[1].Contains("mfg"))
+                if (args[1].Contains(CommonConstants.ManufacturingModeCmdArg))
                 {
                     IsManufacturingTestMode = true;
                     // Starts the one-second timer that records "No Pen data found." until a pen ID
@@ -164,14 +164,14 @@ namespace PenBatterySettings
                 }
                 else
                 {
-                    appexitcode = 100;
+                    appexitcode = AppReturnCodes.RETCODE_SYNTAXERROR;
                     // Shutdown does not stop this method, so the steps below still run.
                     Application.Current.Shutdown(appexitcode);
                 }
             }
             else if(args.Length > 2)
             {
-                appexitcode = 100;
+                appexitcode = AppReturnCodes.RETCODE_SYNTAXERROR;
                 Application.Current.Shutdown(appexitcode);
             }
 
@@ -196,7 +196,7 @@ namespace PenBatterySettings
             {
                 DebugLog.Instance.OutputDbgString("ResourceManager Initialization Failed. " + ResourceHelper.Instance.GetCurrentUiCultureName() + " UI culture is not supported. Exiting...");
                 ErrorLog.WriteError("ResourceManager Initialization Failed. " + ResourceHelper.Instance.GetCurrentUiCultureName() + " UI culture is not supported. Exiting...");
-                appexitcode = 101;
+                appexitcode = AppReturnCodes.RETCODE_INTERNALERROR_INITFAILED;
                 Application.Current.Shutdown(appexitcode);
                 return;
             }
@@ -210,7 +210,7 @@ namespace PenBatterySettings
             if (sysInfoValidator.IsOldWintabInstalled)
             {
                 ShowOldWintabUserMsg();
-                appexitcode = 102;
+                appexitcode = AppReturnCodes.RETCODE_INTERNALERROR_UNSUPPORTEDWINTABDRIVER;
                 Application.Current.Shutdown(appexitcode);
             }
             
@@ -551,9 +551,9 @@ namespace PenBatterySettings
 
                         DebugLog.Instance.OutputDbgString("Level1 Reported Max.");
 
-                        SetBatteryStatusText("LEVEL1", CurrentPenDeviceType);
+                        SetBatteryStatusText(CommonConstants.Level1String, CurrentPenDeviceType);
 
-                        SetTextBlockBackgroundColor("LEVEL1", CurrentPenDeviceType, CurrentPenDeviceId);
+                        SetTextBlockBackgroundColor(CommonConstants.Level1String, CurrentPenDeviceType, CurrentPenDeviceId);
 
                         StylusEventMonitor.Instance.IsBatteryStatusDisplaying = true;
 
@@ -563,14 +563,14 @@ namespace PenBatterySettings
                         // exit code equal to the level.
                         if(IsManufacturingTestMode == true)
                         {
-                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, "LEVEL1");
+                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level1String);
                             DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
 
                             // A failed image load (103) takes priority over the level in the exit
                             // code.
-                            if(appexitcode != 103)
+                            if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
-                                appexitcode = 1;
+                                appexitcode = AppReturnCodes.RETCODE_BATTERYLEVEL1;
                             }
                             
                             if(isappcloserequestalreadyqueued == false)
@@ -588,9 +588,9 @@ namespace PenBatterySettings
 
                         DebugLog.Instance.OutputDbgString("Level2 Reported Max.");
 
-                        SetBatteryStatusText("LEVEL2", CurrentPenDeviceType);
+                        SetBatteryStatusText(CommonConstants.Level2String, CurrentPenDeviceType);
 
-                        SetTextBlockBackgroundColor("LEVEL2", CurrentPenDeviceType, CurrentPenDeviceId);
+                        SetTextBlockBackgroundColor(CommonConstants.Level2String, CurrentPenDeviceType, CurrentPenDeviceId);
 
                         StylusEventMonitor.Instance.IsBatteryStatusDisplaying = true;
 
@@ -598,12 +598,12 @@ namespace PenBatterySettings
 
                         if (IsManufacturingTestMode == true)
                         {
-                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, "LEVEL2");
+                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level2String);
                             DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
 
-                            if (appexitcode != 103)
+                            if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
-                                appexitcode = 2;
+                                appexitcode = AppReturnCodes.RETCODE_BATTERYLEVEL2;
                             }
 
                             if (isappcloserequestalreadyqueued == false)
@@ -619,9 +619,9 @@ namespace PenBatterySettings
 
                         DebugLog.Instance.OutputDbgString("Level3 Reported Max.");
                         
-                        SetBatteryStatusText("LEVEL3", CurrentPenDeviceType);
+                        SetBatteryStatusText(CommonConstants.Level3String, CurrentPenDeviceType);
 
-                        SetTextBlockBackgroundColor("LEVEL3", CurrentPenDeviceType, CurrentPenDeviceId);
+                        SetTextBlockBackgroundColor(CommonConstants.Level3String, CurrentPenDeviceType, CurrentPenDeviceId);
 
                         StylusEventMonitor.Instance.IsBatteryStatusDisplaying = true;
 
@@ -629,12 +629,12 @@ namespace PenBatterySettings
 
                         if (IsManufacturingTestMode == true)
                         {
-                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, "LEVEL3");
+                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level3String);
                             DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
 
-                            if (appexitcode != 103)
+                            if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
-                                appexitcode = 3;
+                                appexitcode = AppReturnCodes.RETCODE_BATTERYLEVEL3;
                             }
 
                             if (isappcloserequestalreadyqueued == false)
@@ -650,9 +650,9 @@ namespace PenBatterySettings
 
                         DebugLog.Instance.OutputDbgString("Level4 Reported Max.");
 
-                        SetBatteryStatusText("LEVEL4", CurrentPenDeviceType);
+                        SetBatteryStatusText(CommonConstants.Level4String, CurrentPenDeviceType);
 
-                        SetTextBlockBackgroundColor("LEVEL4", CurrentPenDeviceType, CurrentPenDeviceId);
+                        SetTextBlockBackgroundColor(CommonConstants.Level4String, CurrentPenDeviceType, CurrentPenDeviceId);
 
                         StylusEventMonitor.Instance.IsBatteryStatusDisplaying = true;
 
@@ -660,12 +660,12 @@ namespace PenBatterySettings
 
                         if (IsManufacturingTestMode == true)
                         {
-                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, "LEVEL4");
+                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level4String);
                             DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
 
-                            if (appexitcode != 103)
+                            if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
-                                appexitcode = 4;
+                                appexitcode = AppReturnCodes.RETCODE_BATTERYLEVEL4;
                             }
 
                             if (isappcloserequestalreadyqueued == false)
@@ -681,9 +681,9 @@ namespace PenBatterySettings
 
                         DebugLog.Instance.OutputDbgString("Level5 Reported Max.");
 
-                        SetBatteryStatusText("LEVEL5", CurrentPenDeviceType);
+                        SetBatteryStatusText(CommonConstants.Level5String, CurrentPenDeviceType);
 
-                        SetTextBlockBackgroundColor("LEVEL5", CurrentPenDeviceType, CurrentPenDeviceId);
+                        SetTextBlockBackgroundColor(CommonConstants.Level5String, CurrentPenDeviceType, CurrentPenDeviceId);
 
                         StylusEventMonitor.Instance.IsBatteryStatusDisplaying = true;
 
@@ -691,12 +691,12 @@ namespace PenBatterySettings
 
                         if (IsManufacturingTestMode == true)
                         {
-                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, "LEVEL5");
+                            string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level5String);
                             DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
 
-                            if (appexitcode != 103)
+                            if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
-                                appexitcode = 5;
+                                appexitcode = AppReturnCodes.RETCODE_BATTERYLEVEL5;
                             }
 
                             if (isappcloserequestalreadyqueued == false)
@@ -743,7 +743,7 @@ namespace PenBatterySettings
             }
             else
             {
-                this.PenMeasureTextBlock.Text = "Measuring...";
+                this.PenMeasureTextBlock.Text = CommonConstants.PenBatteryMeasuringText;
             }
         }
 
@@ -785,24 +785,24 @@ namespace PenBatterySettings
 
             switch (level)
             {
-                case ("LEVEL1"):
-                    pentypestring = "_" + "LEVEL1".ToUpper();
+                case (CommonConstants.Level1String):
+                    pentypestring = "_" + CommonConstants.Level1String.ToUpper();
                     break;
 
-                case ("LEVEL2"):
-                    pentypestring = "_" + "LEVEL2".ToUpper();
+                case (CommonConstants.Level2String):
+                    pentypestring = "_" + CommonConstants.Level2String.ToUpper();
                     break;
 
-                case ("LEVEL3"):
-                    pentypestring = "_" + "LEVEL3".ToUpper();
+                case (CommonConstants.Level3String):
+                    pentypestring = "_" + CommonConstants.Level3String.ToUpper();
                     break;
 
-                case ("LEVEL4"):
-                    pentypestring = "_" + "LEVEL4".ToUpper();
+                case (CommonConstants.Level4String):
+                    pentypestring = "_" + CommonConstants.Level4String.ToUpper();
                     break;
 
-                case ("LEVEL5"):
-                    pentypestring = "_" + "LEVEL5".ToUpper();
+                case (CommonConstants.Level5String):
+                    pentypestring = "_" + CommonConstants.Level5String.ToUpper();
                     break;
                 default:
                     break;
@@ -812,21 +812,21 @@ namespace PenBatterySettings
 
             switch (PenType)
             {
-                case 1:
+                case (int)ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA:
                     {
                         superpentypestring = String.Empty;
                     }
                     break;
-                case 2:
+                case (int)ActivePenDeviceTypes.DEVICE_TYPE_ASIC_AAAA:
                     {
                         superpentypestring = String.Empty;
                     }
                     break;
                 // Only type 3 pens have their own message set; every other type shares the plain
                 // keys.
-                case 3:     // Super Cap based pen
+                case (int)ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA:     // Super Cap based pen
                     {
-                        superpentypestring = "_" + "SCAP".ToUpper();
+                        superpentypestring = "_" + CommonConstants.PenTypeSuffixSCAP.ToUpper();
                     }
                     break;
                 default:
@@ -846,24 +846,24 @@ namespace PenBatterySettings
             {
                 switch (level)
                 {
-                    case ("LEVEL1"):
-                        batteryText = "Battery health is good.";
+                    case (CommonConstants.Level1String):
+                        batteryText = CommonConstants.PenBatteryHealthLevel1;
                         break;
 
-                    case ("LEVEL2"):
-                        batteryText = "Battery health is good.";
+                    case (CommonConstants.Level2String):
+                        batteryText = CommonConstants.PenBatteryHealthLevel2;
                         break;
 
-                    case ("LEVEL3"):
-                        batteryText = "Battery health is good.";
+                    case (CommonConstants.Level3String):
+                        batteryText = CommonConstants.PenBatteryHealthLevel3;
                         break;
 
-                    case ("LEVEL4"):
-                        batteryText = "Battery is low!";
+                    case (CommonConstants.Level4String):
+                        batteryText = CommonConstants.PenBatteryHealthLevel4;
                         break;
 
-                    case ("LEVEL5"):
-                        batteryText = "Battery is very low!";
+                    case (CommonConstants.Level5String):
+                        batteryText = CommonConstants.PenBatteryHealthLevel5;
                         break;
                     default:
                         break;
@@ -885,11 +885,11 @@ namespace PenBatterySettings
             // Display the battery image also
             try
             {
-                if (PenType == 3)
+                if (PenType == (int)ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA)
                 {
                     switch (level)
                     {
-                        case ("LEVEL1"):
+                        case (CommonConstants.Level1String):
                             if (isCaltetixMachine == true)
                             {
                                 // Level 1 uses a path starting with "/" and the other levels do
@@ -902,7 +902,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL2"):
+                        case (CommonConstants.Level2String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-2N.png", UriKind.Relative));
@@ -913,7 +913,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL3"):
+                        case (CommonConstants.Level3String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-3N.png", UriKind.Relative));
@@ -925,7 +925,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL4"):
+                        case (CommonConstants.Level4String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-4N.png", UriKind.Relative));
@@ -936,7 +936,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL5"):
+                        case (CommonConstants.Level5String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-5N.png", UriKind.Relative));
@@ -951,12 +951,12 @@ namespace PenBatterySettings
                             break;
                     }
                 }
-                else if (PenType == 1)
+                else if (PenType == (int)ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA)
                 {
                     string levelnew = level;
                     switch (level)
                     {
-                        case ("LEVEL1"):
+                        case (CommonConstants.Level1String):
                             // For type 1 pens, a LEVEL1 reading may be shown as another level
                             // picked by HistoryDataAnalysis. The text and colour set earlier still
                             // show LEVEL1.
@@ -964,19 +964,19 @@ namespace PenBatterySettings
                             DebugLog.Instance.OutputDbgString("SetTextBlockBackgroundColor: leveltodisplay = " + levelnew);
                             break;
 
-                        case ("LEVEL2"):
+                        case (CommonConstants.Level2String):
                             levelnew = level;
                             break;
 
-                        case ("LEVEL3"):
+                        case (CommonConstants.Level3String):
                             levelnew = level;
                             break;
 
-                        case ("LEVEL4"):
+                        case (CommonConstants.Level4String):
                             levelnew = level;
                             break;
 
-                        case ("LEVEL5"):
+                        case (CommonConstants.Level5String):
                             levelnew = level;
                             break;
 
@@ -984,7 +984,7 @@ namespace PenBatterySettings
 
                     switch (levelnew)
                     {
-                        case ("LEVEL1"):
+                        case (CommonConstants.Level1String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"/Images/Pen-battery-1N.png", UriKind.Relative));
@@ -995,7 +995,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL2"):
+                        case (CommonConstants.Level2String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-2N.png", UriKind.Relative));
@@ -1006,7 +1006,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL3"):
+                        case (CommonConstants.Level3String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-3N.png", UriKind.Relative));
@@ -1018,7 +1018,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL4"):
+                        case (CommonConstants.Level4String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-4N.png", UriKind.Relative));
@@ -1029,7 +1029,7 @@ namespace PenBatterySettings
                             }
                             break;
 
-                        case ("LEVEL5"):
+                        case (CommonConstants.Level5String):
                             if (isCaltetixMachine == true)
                             {
                                 this.imagePenBatteryState.Source = new BitmapImage(new Uri(@"Images/Pen-battery-5N.png", UriKind.Relative));
@@ -1055,7 +1055,7 @@ namespace PenBatterySettings
             {
                 // A failed image load is recorded as exit code 103, which the manufacturing result
                 // does not overwrite.
-                appexitcode = 103;
+                appexitcode = AppReturnCodes.RETCODE_RUNTIMEERROR;
                 Trace.WriteLine("Exception while setting image " + e.Message);
             }
         }
@@ -1073,19 +1073,19 @@ namespace PenBatterySettings
         {
             switch (level)
             {
-                case ("LEVEL1"):
+                case (CommonConstants.Level1String):
                     return Brushes.LightGreen;
 
-                case ("LEVEL2"):
+                case (CommonConstants.Level2String):
                     return Brushes.LightGreen;
 
-                case ("LEVEL3"):
+                case (CommonConstants.Level3String):
                     return Brushes.LightGreen;
 
-                case ("LEVEL4"):
+                case (CommonConstants.Level4String):
                     return Brushes.Yellow;
 
-                case ("LEVEL5"):
+                case (CommonConstants.Level5String):
                     return Brushes.Red;
                 default:
                     return Brushes.LightGray;
@@ -1299,7 +1299,7 @@ namespace PenBatterySettings
 
         private void BTN_CANCEL_Click(object sender, RoutedEventArgs e)
         {
-            appexitcode = 11;
+            appexitcode = AppReturnCodes.RETCODE_OPERATORCLOSED_CANCEL;
             Application.Current.Shutdown(appexitcode); 
         }
 
@@ -1314,7 +1314,7 @@ namespace PenBatterySettings
 
             cmnUtils.SetLowBatteryNotificationRegistry(IsNotifyChecked);
 
-            appexitcode = 10;
+            appexitcode = AppReturnCodes.RETCODE_OPERATORCLOSED_OK;
             Application.Current.Shutdown(appexitcode);
         }
         #region Getting and Setting Low Battery Notification Controls' Values

@@ -39,7 +39,7 @@ namespace PenBatterySettings.Common
         private string m_strSvcVersionFileName = string.Empty;
         private string m_strRequestFileName = string.Empty;
         private string m_strOpenSectionFileName = string.Empty;
-        private string m_sServicecWatchPath = string.Empty;
+        private string m_sServiceWatchPath = string.Empty;
         private string m_strPenBattLvlFileName = string.Empty;
         private RegistryHelper regHlpr = new RegistryHelper();
 
@@ -90,7 +90,7 @@ namespace PenBatterySettings.Common
                         string userFolderPath = string.Empty;
 
                         // Construct the folder path
-                        userFolderPath = GetbaseFolder() + strUserName + packageDataFolderName + m_strLEPackageName;
+                        userFolderPath = GetBaseFolder() + strUserName + packageDataFolderName + m_strLEPackageName;
                         UserFolderPath = userFolderPath;
 
                         // Check if the folder already exists
@@ -107,7 +107,7 @@ namespace PenBatterySettings.Common
             {
             }
         }
-        private string GetbaseFolder()
+        private string GetBaseFolder()
         {
            // Assumes profiles live under the system drive's Users folder, for example "C:" +
            // @"\Users\".

@@ -10,8 +10,8 @@ namespace PenBatterySettings.Common
     /// </summary>
     public class SystemInformationValidator
     {
-        const string manufactuererCaltetix = "CALTETIX";
-        const string manufactuererEvritra = "EVRITRA";
+        const string manufacturerCaltetix = "CALTETIX";
+        const string manufacturerEvritra = "EVRITRA";
         /// <summary>
         /// HID device class key, read under ControlSet001 directly rather than CurrentControlSet.
         /// </summary>
@@ -62,7 +62,7 @@ namespace PenBatterySettings.Common
         {
             bool isCaltetixMachine = false;
             // Contains is ordinal and case-sensitive: "CALTETIX Corp" matches, "Caltetix" does not.
-            if (sysInfo.SystemManufacturerInformation.Contains(manufactuererCaltetix))
+            if (sysInfo.SystemManufacturerInformation.Contains(manufacturerCaltetix))
             {
                 isCaltetixMachine = true;
             }
@@ -73,7 +73,7 @@ namespace PenBatterySettings.Common
         private bool CheckIfEvritraManufacturedMachine()
         {
             bool isEvritraMachine = false;
-            if (sysInfo.SystemManufacturerInformation.Contains(manufactuererEvritra))
+            if (sysInfo.SystemManufacturerInformation.Contains(manufacturerEvritra))
             {
                 isEvritraMachine = true;
             }
@@ -107,9 +107,7 @@ namespace PenBatterySettings.Common
                     }
                     foreach (string subkey in subkeylist)
                     {
-                        // Built from the same literal as hiddevicesclasssubkey; both must change
-                        // together.
-                        string subhidclassSubkey = @"SYSTEM\ControlSet001\Control\Class\{745a17a0-74d3-11d0-b6fe-00a0c90f57da}" + @"\" + subkey;
+                        string subhidclassSubkey = hiddevicesclasssubkey + @"\" + subkey;
                         object value = regHelper.ReadRegistryKey(HKeyNames.HKEY_LOCAL_MACHINE, 
                                                                 subhidclassSubkey, driverdesckeyname);
                         if (null != value)

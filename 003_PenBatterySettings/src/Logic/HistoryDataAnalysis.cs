@@ -59,7 +59,7 @@ namespace PenBatterySettings.Logic
                         DebugLog.Instance.OutputDbgString("GetPenLevelToDisplay: File read string values datetime = " + dtstring + " recordedlevel = " + recordedlevel);
                         // Only a LEVEL1 row is aged by date; any other recorded level returns
                         // detectedlevel unchanged.
-                        if (false == recordedlevel.Equals("LEVEL1", StringComparison.CurrentCultureIgnoreCase))
+                        if (false == recordedlevel.Equals(CommonConstants.Level1String, StringComparison.CurrentCultureIgnoreCase))
                         {
                             leveltodisplay = detectedlevel;
                             DebugLog.Instance.OutputDbgString("GetPenLevelToDisplay: recordedlevel is not equal to LEVEL1, returning detectedlevel.");
@@ -77,7 +77,7 @@ namespace PenBatterySettings.Logic
                             }
                             catch (Exception ex)
                             {
-                                leveltodisplay = "LEVEL1";
+                                leveltodisplay = CommonConstants.Level1String;
                             }
                         }
                     }
@@ -87,20 +87,20 @@ namespace PenBatterySettings.Logic
                     //
                     // usage history could not be read
                     //
-                    leveltodisplay = "LEVEL1";
+                    leveltodisplay = CommonConstants.Level1String;
                 }
             }
             catch (Exception ex)
             {
                 // Any unexpected failure, such as an unreadable file, shows LEVEL1.
-                leveltodisplay = "LEVEL1";
+                leveltodisplay = CommonConstants.Level1String;
             }
             return leveltodisplay;
         }
 
         private string DecideLevelToDisplay(DateTime dt)
         {
-            string leveltodisplay = "LEVEL1";
+            string leveltodisplay = CommonConstants.Level1String;
             try
             {
                 // A date in the future gives a negative span and stays LEVEL1.
@@ -111,18 +111,18 @@ namespace PenBatterySettings.Logic
                 // LEVEL3.
                 if (span.Days <= 60)
                 {
-                    leveltodisplay = "LEVEL1";
+                    leveltodisplay = CommonConstants.Level1String;
                     DebugLog.Instance.OutputDbgString("DecideLevelToDisplay: Elapsed time is less than 60 days.");
                 }
                 else if ((span.Days > 60) && (span.Days <= 120))
                 {
-                    leveltodisplay = "LEVEL2";
+                    leveltodisplay = CommonConstants.Level2String;
                     DebugLog.Instance.OutputDbgString("DecideLevelToDisplay: Elapsed time is between 60 to 120 days.");
 
                 }
                 else if (span.Days > 120)
                 {
-                    leveltodisplay = "LEVEL3";
+                    leveltodisplay = CommonConstants.Level3String;
                     DebugLog.Instance.OutputDbgString("DecideLevelToDisplay: Elapsed time is greater than 120 days.");
 
                 }

@@ -238,19 +238,19 @@ namespace PenBatterySettings.Logic
             switch (CurrentPenBatteryLevel)
             {
                 case 0:
-                    return "LEVEL0";
+                    return CommonConstants.Level0String;
                 case 1:
-                    return "LEVEL1";
+                    return CommonConstants.Level1String;
                 case 2:
-                    return "LEVEL2";
+                    return CommonConstants.Level2String;
                 case 3:
-                    return "LEVEL3";
+                    return CommonConstants.Level3String;
                 case 4:
-                    return "LEVEL4";
+                    return CommonConstants.Level4String;
                 case 5:
-                    return "LEVEL5";
+                    return CommonConstants.Level5String;
                 default:
-                    return "LEVEL1";
+                    return CommonConstants.Level1String;
             }
         }
 
