@@ -564,7 +564,7 @@ namespace PenBatterySettings
                         if(IsManufacturingTestMode == true)
                         {
                             string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level1String);
-                            DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
+                            DebugLog.Instance.WriteOutputToManufacturingFile(manufacturingOutputString);
 
                             // A failed image load (103) takes priority over the level in the exit
                             // code.
@@ -599,7 +599,7 @@ namespace PenBatterySettings
                         if (IsManufacturingTestMode == true)
                         {
                             string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level2String);
-                            DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
+                            DebugLog.Instance.WriteOutputToManufacturingFile(manufacturingOutputString);
 
                             if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
@@ -630,7 +630,7 @@ namespace PenBatterySettings
                         if (IsManufacturingTestMode == true)
                         {
                             string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level3String);
-                            DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
+                            DebugLog.Instance.WriteOutputToManufacturingFile(manufacturingOutputString);
 
                             if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
@@ -661,7 +661,7 @@ namespace PenBatterySettings
                         if (IsManufacturingTestMode == true)
                         {
                             string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level4String);
-                            DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
+                            DebugLog.Instance.WriteOutputToManufacturingFile(manufacturingOutputString);
 
                             if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
@@ -692,7 +692,7 @@ namespace PenBatterySettings
                         if (IsManufacturingTestMode == true)
                         {
                             string manufacturingOutputString = FormatManufacturingString(sdaObj.GetPenTypeString(CurrentPenDeviceType), CurrentPenDeviceId, CommonConstants.Level5String);
-                            DebugLog.Instance.WriteOuputToManufacturingFile(manufacturingOutputString);
+                            DebugLog.Instance.WriteOutputToManufacturingFile(manufacturingOutputString);
 
                             if (appexitcode != AppReturnCodes.RETCODE_RUNTIMEERROR)
                             {
@@ -1391,7 +1391,7 @@ namespace PenBatterySettings
             {
                 if(g_currentPenDeviceId == 0)
                 {
-                    DebugLog.Instance.WriteOuputToManufacturingFile("No Pen data found.");
+                    DebugLog.Instance.WriteOutputToManufacturingFile(CommonConstants.ManufacturingTestNoDataStr);
 
                     LocalBatteryLoggingTimer.Enabled = true;
                     LocalBatteryLoggingTimer.AutoReset = true;
@@ -1417,8 +1417,7 @@ namespace PenBatterySettings
         /// </summary>
         private string FormatManufacturingString(string pentype, UInt32 penserial, string batterylevel)
         {
-            string logstr = String.Empty;
-            logstr = "[Type = " + pentype + "]\t" + "[SerialNumber = " + Convert.ToString(penserial) + "]\t" + "[BatteryLevel = " + batterylevel + "]";
+            string logstr = "[" + CommonConstants.PenTypeLabel + " = " + pentype + "]\t" + "[" + CommonConstants.PenSerialNumLabel + " = " + Convert.ToString(penserial) + "]\t" + "[" + CommonConstants.PenBatteryLevelLabel + " = " + batterylevel + "]";
                     
             return logstr;
         }

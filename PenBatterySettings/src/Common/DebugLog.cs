@@ -57,7 +57,7 @@ namespace PenBatterySettings.Common
         /// where the process may write to its own folder.
         /// </summary>
         private static string m_ManufacturingLogFileDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
-        private static string m_ManufacturingLogFile = m_ManufacturingLogFileDir + @"\PenOutput.txt";
+        private static string m_ManufacturingLogFile = m_ManufacturingLogFileDir + @"\" + CommonConstants.ManufacturingLogFileName;
         private static StreamWriter m_streamWriter = null;
 
         private static DebugLog instance = null;
@@ -135,7 +135,7 @@ namespace PenBatterySettings.Common
         /// Unlike WriteToFile, this recreates the file on every call, so it only ever holds the
         /// latest line. It shares the same lock as the debug log.
         /// </summary>
-        public void WriteOuputToManufacturingFile(string dbgStr)
+        public void WriteOutputToManufacturingFile(string dbgStr)
         {
             string strFileName = string.Empty;
 

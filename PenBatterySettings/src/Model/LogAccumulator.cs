@@ -91,9 +91,9 @@ namespace PenBatterySettings.Model
 
             // Keys match the ActivePenDeviceTypes values. Add throws on a duplicate key, so this
             // runs only once, from the constructor.
-            pentypes.Add(2, "ASIC-AAAA");
-            pentypes.Add(1, "MCU-AAAA");
-            pentypes.Add(3, "SuperCap");
+            pentypes.Add((int)ActivePenDeviceTypes.DEVICE_TYPE_ASIC_AAAA, Common.CommonConstants.PenTypeASICAAAA);
+            pentypes.Add((int)ActivePenDeviceTypes.DEVICE_TYPE_MCU_AAAA, Common.CommonConstants.PenTypeMCUAAAA);
+            pentypes.Add((int)ActivePenDeviceTypes.DEVICE_TYPE_SUPERCAP_AAAA, Common.CommonConstants.PenTypeSuperCap);
         }
 
         /// <summary>
